@@ -680,8 +680,8 @@ namespace TalsaNix
         /// Rebuilds the log box as the home guide: the title with the version pushed right, the
         /// current parameters, what this executable has bundled, a live status block and a button
         /// reference. _homeLiveNet records the live network and count the guide was drawn for. The
-        /// two fonts derive from the box font and are disposed at the end. Any failure leaves
-        /// whatever was already drawn.
+        /// two fonts derive from the box font and stay alive with the text that uses them. Any
+        /// failure leaves whatever was already drawn.
         /// </summary>
         private void ShowHome()
         {
@@ -794,8 +794,8 @@ namespace TalsaNix
                     "停服务、卸 ZeroTier、清本工具数据目录与快捷方式；本 exe 保留"
                 };
                 // One shared description font keeps all entries the same size. HomeItem still
-                // wraps a description if even 6 pt is too wide. The font is disposed after the
-                // last item because ItemFont gives ownership to the caller.
+                // wraps a description if even 6 pt is too wide. The fonts are not disposed: the
+                // log box may keep the Font objects of its text and draw with them later.
                 Font descFont = ItemFont(regular, descs);
                 HomeLine("按钮怎么用", CStep, bold);
                 HomeItem("网络 ID / Moon 文件", descs[0], regular, descFont);
@@ -810,11 +810,8 @@ namespace TalsaNix
                 HomeItem("连接检查", descs[6], regular, descFont);
                 HomeItem("打开数据目录", descs[7], regular, descFont);
                 HomeItem("安装要点", descs[8], regular, descFont);
-                descFont.Dispose();
                 HomeLine("", CInfo, regular);
                 HomeLine("有新版本时「关闭」左边会出橙色按钮：先提示升级安装器，其次才是升级 ZeroTier", CWarn, regular);
-                bold.Dispose();
-                regular.Dispose();
                 ScrollLogToChar(0);
                 _pinTop = true;
                 _homeShown = true;

@@ -326,6 +326,36 @@ namespace TalsaNix
             return null;
         }
 
+        // 跑一次 zerotier-cli（先找 CLI 目录，再找安装目录；.bat 优先）。
+        // 标准输出和错误输出一起返回；没有 CLI、起不来或超时（超时会结束进程）都返回 null
+        string RunCli(string args, int timeoutMs)
+        {
+            string cli = null;
+            foreach (var d in new[] { _cliDir, _installDir })
+            {
+                if (string.IsNullOrEmpty(d)) continue;
+                if (File.Exists(Path.Combine(d, "zerotier-cli.bat"))) { cli = Path.Combine(d, "zerotier-cli.bat"); break; }
+                if (File.Exists(Path.Combine(d, "zerotier-cli.exe"))) { cli = Path.Combine(d, "zerotier-cli.exe"); break; }
+            }
+            if (cli == null) return null;
+            try
+            {
+                var psi = new ProcessStartInfo(cli, args);
+                psi.UseShellExecute = false; psi.CreateNoWindow = true;
+                psi.RedirectStandardOutput = true; psi.RedirectStandardError = true;
+                using (var p = Process.Start(psi))
+                {
+                    // 两路输出同时读，免得一边写满了管道把 CLI 卡住
+                    var o = p.StandardOutput.ReadToEndAsync();
+                    var e = p.StandardError.ReadToEndAsync();
+                    if (!p.WaitForExit(timeoutMs)) { try { p.Kill(); } catch { } return null; }
+                    if (!o.Wait(3000) || !e.Wait(3000)) return null;
+                    return o.Result + e.Result;
+                }
+            }
+            catch { return null; }
+        }
+
         /// <summary>
         /// Collects candidates from the service ImagePath, running node processes, uninstall
         /// entries and Program Files. It then picks in three passes: a folder with a node

@@ -9,7 +9,9 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Security.Principal;
 using System.ServiceProcess;
@@ -662,6 +664,225 @@ namespace TalsaNix
             {
                 return null;
             }
+        }
+
+        // 点分 IPv4 → 数字（第一段在最高位）；不是 IPv4 就给 0
+        private static uint Ip4Uint(string ip)
+        {
+            try
+            {
+                string[] p = ip.Trim().Split('.');
+                if (p.Length != 4) return 0;
+                uint v = 0;
+                for (int i = 0; i < 4; i++) v = (v << 8) | byte.Parse(p[i]);
+                return v;
+            }
+            catch { return 0; }
+        }
+
+        // 数字 → 点分 IPv4
+        private static string UintIp4(uint v)
+        {
+            return (v >> 24) + "." + ((v >> 16) & 0xFF) + "." + ((v >> 8) & 0xFF) + "." + (v & 0xFF);
+        }
+
+        // 前缀长度 → 掩码，例如 24 → 0xFFFFFF00
+        private static uint MaskOf(int prefix)
+        {
+            if (prefix <= 0) return 0;
+            if (prefix >= 32) return 0xFFFFFFFFu;
+            return 0xFFFFFFFFu << (32 - prefix);
+        }
+
+        // 本机每块开着的 ZeroTier 网卡（Windows 叫 ZeroTier Virtual Port…，Linux 叫 zt…）上的 IPv4 和前缀长度
+        private static List<KeyValuePair<string, int>> ZtAdapterV4s()
+        {
+            List<KeyValuePair<string, int>> r = new List<KeyValuePair<string, int>>();
+            try
+            {
+                foreach (NetworkInterface ni in NetworkInterface.GetAllNetworkInterfaces())
+                {
+                    if (ni.OperationalStatus != OperationalStatus.Up) continue;
+                    if (!ni.Description.StartsWith("ZeroTier Virtual Port", StringComparison.OrdinalIgnoreCase) && !ni.Name.StartsWith("zt")) continue;
+                    foreach (UnicastIPAddressInformation u in ni.GetIPProperties().UnicastAddresses)
+                    {
+                        if (u.Address.AddressFamily != AddressFamily.InterNetwork) continue;
+                        // 掩码里有几个 1 就是前缀长度
+                        int len = 0;
+                        for (uint m = u.IPv4Mask == null ? 0 : Ip4Uint(u.IPv4Mask.ToString()); m != 0; m <<= 1) len++;
+                        r.Add(new KeyValuePair<string, int>(u.Address.ToString(), len > 0 ? len : 24));
+                    }
+                }
+            }
+            catch { }
+            return r;
+        }
+
+        // 本机每块开着的 ZeroTier 网卡的 MAC（6 字节）
+        private static List<byte[]> ZtAdapterMacs()
+        {
+            List<byte[]> r = new List<byte[]>();
+            try
+            {
+                foreach (NetworkInterface ni in NetworkInterface.GetAllNetworkInterfaces())
+                {
+                    if (ni.OperationalStatus != OperationalStatus.Up) continue;
+                    if (!ni.Description.StartsWith("ZeroTier Virtual Port", StringComparison.OrdinalIgnoreCase) && !ni.Name.StartsWith("zt")) continue;
+                    byte[] mac = ni.GetPhysicalAddress().GetAddressBytes();
+                    if (mac.Length == 6) r.Add(mac);
+                }
+            }
+            catch { }
+            return r;
+        }
+
+        // 第一块 ZeroTier 网卡的 MAC，没有就 null
+        private static byte[] ZtAdapterMac()
+        {
+            List<byte[]> all = ZtAdapterMacs();
+            return all.Count > 0 ? all[0] : null;
+        }
+
+        // SweepSubnets 要 ping 的地址数（同一套规则：前缀不对按 /24，超过 1024 个地址的段只扫它所在的 /24）
+        private static int SegAddrCount(List<KeyValuePair<string, int>> segs)
+        {
+            Dictionary<uint, bool> seen = new Dictionary<uint, bool>();
+            foreach (KeyValuePair<string, int> seg in segs)
+            {
+                int len = (seg.Value > 0 && seg.Value <= 32) ? seg.Value : 24;
+                uint mask = MaskOf(len);
+                long n = (~mask) + 1L;
+                if (n > 1024) { mask = MaskOf(24); n = 256; }
+                uint net = Ip4Uint(seg.Key) & mask;
+                // 段够大时去掉网络地址和广播地址，/31、/32 每个地址都算
+                for (long i = n > 2 ? 1 : 0; i < (n > 2 ? n - 1 : n); i++) seen[(uint)(net + i)] = true;
+            }
+            return seen.Count;
+        }
+
+        // 把这些网段里的每个主机地址都 ping 一遍（每批 128 个），返回应答了的地址 → 毫秒
+        private static Dictionary<string, int> SweepSubnets(List<KeyValuePair<string, int>> segs, int timeoutMs)
+        {
+            List<string> all = new List<string>();
+            Dictionary<uint, bool> seen = new Dictionary<uint, bool>();
+            foreach (KeyValuePair<string, int> seg in segs)
+            {
+                int len = (seg.Value > 0 && seg.Value <= 32) ? seg.Value : 24;
+                uint mask = MaskOf(len);
+                long n = (~mask) + 1L;
+                if (n > 1024) { mask = MaskOf(24); n = 256; }
+                uint net = Ip4Uint(seg.Key) & mask;
+                for (long i = n > 2 ? 1 : 0; i < (n > 2 ? n - 1 : n); i++)
+                {
+                    uint a = (uint)(net + i);
+                    if (seen.ContainsKey(a)) continue;
+                    seen[a] = true; all.Add(UintIp4(a));
+                }
+            }
+            Dictionary<string, int> live = new Dictionary<string, int>();
+            for (int b = 0; b < all.Count; b += 128)
+            {
+                Dictionary<string, int> got = PingMany(all.GetRange(b, Math.Min(128, all.Count - b)), timeoutMs);
+                foreach (KeyValuePair<string, int> kv in got) if (kv.Value >= 0) live[kv.Key] = kv.Value;
+            }
+            return live;
+        }
+
+        // 读持有 localIp 的那块网卡的 ARP 表（arp -a -N），返回 MacKey → IP
+        private static Dictionary<string, string> ArpTableFor(string localIp)
+        {
+            Dictionary<string, string> r = new Dictionary<string, string>();
+            try
+            {
+                ProcessStartInfo psi = new ProcessStartInfo("arp.exe", "-a -N " + localIp);
+                psi.UseShellExecute = false; psi.CreateNoWindow = true; psi.RedirectStandardOutput = true;
+                using (Process p = Process.Start(psi))
+                {
+                    string outp = p.StandardOutput.ReadToEnd();
+                    p.WaitForExit(5000);
+                    foreach (string raw in outp.Split('\n'))
+                    {
+                        // 形如「  10.147.17.5     02-ab-cd-ef-01-23     动态」
+                        string[] f = Tokens(raw.Trim());
+                        if (f.Length < 2 || CountDots(f[0]) != 3) continue;
+                        string mac = MacKey(f[1]);
+                        if (mac.Length == 0 || mac == "ff-ff-ff-ff-ff-ff") continue;
+                        r[mac] = f[0];
+                    }
+                }
+            }
+            catch { }
+            return r;
+        }
+
+        // 对端在这个网里的 MAC：ZeroTier 的 MAC = 固定首字节 + (节点地址 XOR 每个网络一份的掩码)，
+        // 掩码由本机的节点地址和本机网卡 MAC 反推出来。长度不对返回 null
+        private static string MapKey(byte[] peer5, byte[] self5, byte[] selfMac6)
+        {
+            if (peer5 == null || self5 == null || selfMac6 == null || peer5.Length != 5 || self5.Length != 5 || selfMac6.Length != 6) return null;
+            byte[] mac = new byte[6];
+            mac[0] = selfMac6[0];
+            for (int i = 0; i < 5; i++) mac[i + 1] = (byte)(peer5[i] ^ selfMac6[i + 1] ^ self5[i]);
+            return MacKey(mac);
+        }
+
+        // 一起 ping 这些地址；每个地址给毫秒，不通给 -1
+        private static Dictionary<string, int> PingMany(List<string> targets, int timeoutMs)
+        {
+            Dictionary<string, int> r = new Dictionary<string, int>();
+            List<Thread> tds = new List<Thread>();
+            foreach (string t in targets)
+            {
+                string ip = t;
+                Thread td = new Thread(delegate ()
+                {
+                    int ms = -1;
+                    try
+                    {
+                        using (Ping p = new Ping())
+                        {
+                            PingReply rep = p.Send(ip, timeoutMs);
+                            if (rep.Status == IPStatus.Success) ms = (int)rep.RoundtripTime;
+                        }
+                    }
+                    catch { }
+                    lock (r) r[ip] = ms;
+                });
+                td.IsBackground = true;
+                td.Start();
+                tds.Add(td);
+            }
+            DateTime end = DateTime.Now.AddMilliseconds(timeoutMs + 2000);
+            foreach (Thread td in tds)
+            {
+                int left = (int)(end - DateTime.Now).TotalMilliseconds;
+                if (left > 0) { try { td.Join(left); } catch { } }
+            }
+            lock (r) return new Dictionary<string, int>(r);
+        }
+
+        // 同一个节点的两条路径谁更好：DIRECT 胜过 RELAY，IPv4 路径胜过 IPv6，反查到内网 IP 的再加一分
+        private static int PathScore(string[] row)
+        {
+            int s = 0;
+            if (row[3] == "DIRECT") s += 4;
+            if (IsV4Path(row[4])) s += 2;
+            if (row[5].Length > 0) s += 1;
+            return s;
+        }
+
+        // 路径是不是「a.b.c.d/端口」
+        private static bool IsV4Path(string path)
+        {
+            return path != null && System.Text.RegularExpressions.Regex.IsMatch(path, @"^[0-9]{1,3}(\.[0-9]{1,3}){3}/[0-9]+$");
+        }
+
+        // 网段写成「a.b.c.d/len」，用、连起来
+        private static string SegText(List<KeyValuePair<string, int>> segs)
+        {
+            List<string> bits = new List<string>();
+            foreach (KeyValuePair<string, int> kv in segs) bits.Add(kv.Key + "/" + kv.Value);
+            return string.Join("、", bits.ToArray());
         }
     }
 }

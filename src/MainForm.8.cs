@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.ServiceProcess;
 using System.Threading;
@@ -46,6 +47,71 @@ namespace TalsaNix
                 }
             }
             catch { return null; }
+        }
+
+        // 代理设置 → host:port（去掉 http:// 之类的前缀和结尾的 /）；空的给 null
+        private static string NormalizeProxy(string s)
+        {
+            if (s == null) return null;
+            s = s.Trim();
+            int sch = s.IndexOf("://");
+            if (sch >= 0) s = s.Substring(sch + 3);
+            s = s.TrimEnd('/');
+            return s.Length > 0 ? s : null;
+        }
+
+        // ---------------- 下载源：直连 → 系统代理 → 本机常见代理端口（连得上的才算） ----------------
+        private static void CollectSources(List<string> labels, List<string> proxies)
+        {
+            labels.Add("直连"); proxies.Add(null);
+            string sys = SystemProxyAddress();
+            if (sys != null) { labels.Add("系统代理 " + sys); proxies.Add(sys); }
+            foreach (string pc in ProxyCandidates)
+            {
+                if (proxies.Contains(pc)) continue;
+                try
+                {
+                    int colon = pc.LastIndexOf(':');
+                    using (TcpClient tc = new TcpClient())
+                    {
+                        IAsyncResult ar = tc.BeginConnect(pc.Substring(0, colon), int.Parse(pc.Substring(colon + 1)), null, null);
+                        if (!ar.AsyncWaitHandle.WaitOne(400) || !tc.Connected) continue;
+                        tc.EndConnect(ar);
+                    }
+                    labels.Add("本机代理 " + pc); proxies.Add(pc);
+                }
+                catch { }
+            }
+        }
+
+        // GET 请求：proxy 为 null 就直连，否则走这个 HTTP 代理；带 User-Agent（GitHub API 不带会拒）
+        private static HttpWebRequest MakeReq(string url, string proxy, int timeoutMs)
+        {
+            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
+            req.Method = "GET";
+            req.Timeout = timeoutMs; req.ReadWriteTimeout = timeoutMs;
+            req.UserAgent = "ZeroTierMoonSetup/" + AppVersion;
+            req.Proxy = proxy == null ? null : new WebProxy("http://" + proxy + "/");
+            return req;
+        }
+
+        // 测速：ms 毫秒内最多读 maxBytes 字节，折成 KB/s；连不上或一个字节都没读到给 -1
+        private static double ProbeSpeed(string url, string proxy, int ms, int maxBytes)
+        {
+            try
+            {
+                DateTime start = DateTime.Now;
+                long read = 0;
+                using (HttpWebResponse resp = (HttpWebResponse)MakeReq(url, proxy, ms).GetResponse())
+                using (Stream s = resp.GetResponseStream())
+                {
+                    byte[] buf = new byte[16 * 1024]; int n;
+                    while (read < maxBytes && (DateTime.Now - start).TotalMilliseconds < ms && (n = s.Read(buf, 0, buf.Length)) > 0) read += n;
+                }
+                if (read <= 0) return -1;
+                return read / 1024.0 / Math.Max(0.001, (DateTime.Now - start).TotalSeconds);
+            }
+            catch { return -1; }
         }
 
         // ---------------- 下载：各源测速，选最快的那条下载 ----------------
@@ -227,6 +293,112 @@ namespace TalsaNix
                 }
             }
             return removed;
+        }
+
+        // ---------------- Windows Installer ----------------
+        // 跑 msiexec，等它结束，返回退出码（起不来给 -1）
+        private static int RunMsiRaw(string args)
+        {
+            try
+            {
+                ProcessStartInfo psi = new ProcessStartInfo("msiexec.exe", args);
+                psi.UseShellExecute = false; psi.CreateNoWindow = true;
+                using (Process p = Process.Start(psi))
+                {
+                    p.WaitForExit();
+                    return p.ExitCode;
+                }
+            }
+            catch { return -1; }
+        }
+
+        // 静默安装一个 msi 包
+        private int RunMsi(string msiPath, string ver)
+        {
+            Log("msiexec 静默安装 " + (ver.Length > 0 ? "ZeroTier " + ver + "：" : "") + msiPath, "INFO");
+            return RunMsiRaw("/i \"" + msiPath + "\" /qn /norestart");
+        }
+
+        // 常见 msiexec 退出码的中文说明（带括号）；0 给空串
+        private static string MsiCodeText(int rc)
+        {
+            switch (rc)
+            {
+                case 0: return "";
+                case -1: return "（msiexec 没能启动）";
+                case 1602: return "（安装被取消了）";
+                case 1603: return "（安装出错：多半是权限不够或被安全软件拦了）";
+                case 1605: return "（本机没装这个产品）";
+                case 1618: return "（另一个安装正在进行，等它结束再试）";
+                case 1619: return "（安装包打不开：没下全或文件坏了）";
+                case 1638: return "（已经装了这个产品的另一个版本）";
+                case 1641: return "（装好了，系统正在重启）";
+                case 3010: return "（装好了，需要重启系统才完全生效）";
+                default: return "";
+            }
+        }
+
+        // 卸载表里 ZeroTier One 那条的 MSI 产品码 {GUID}（虚拟网卡那条不算）；没有给空串
+        private static string FindZtProductCode()
+        {
+            try
+            {
+                foreach (string path in new[] { "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall", "SOFTWARE\\WOW6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall" })
+                {
+                    using (RegistryKey root = Registry.LocalMachine.OpenSubKey(path))
+                    {
+                        if (root == null) continue;
+                        foreach (string sub in root.GetSubKeyNames())
+                        {
+                            if (!sub.StartsWith("{") || !sub.EndsWith("}")) continue;
+                            using (RegistryKey k = root.OpenSubKey(sub))
+                            {
+                                object dn = k == null ? null : k.GetValue("DisplayName");
+                                if (dn == null || dn.ToString().IndexOf("ZeroTier One", StringComparison.OrdinalIgnoreCase) < 0) continue;
+                                if (dn.ToString().IndexOf("Virtual Network Port", StringComparison.OrdinalIgnoreCase) >= 0) continue;
+                                return sub;
+                            }
+                        }
+                    }
+                }
+            }
+            catch { }
+            return "";
+        }
+
+        // 下载并静默安装 ZeroTier（Win7/8/8.1 装 1.6.6），装完等服务跑起来、CLI 能应答；返回现在能不能用
+        private bool InstallZeroTier()
+        {
+            bool legacy = IsLegacyWin();
+            if (legacy)
+            {
+                EnsureTls12OnLegacy();
+                Log("系统是 " + WinCaption() + "，ZeroTier 最高只能用 " + Win7ZtVer + " —— 装这一版", "WARN");
+            }
+            string url = legacy ? Win7MsiUrl : MsiUrl;
+            string msi = Path.Combine(Path.GetTempPath(), legacy ? "ZeroTierOne-" + Win7ZtVer + ".msi" : "ZeroTierOne.msi");
+            if (!DownloadBest(url, msi, "ZeroTier 安装包"))
+            {
+                Log("安装包没下下来 —— 可以手动装：" + url, "ERR");
+                return false;
+            }
+            Status("正在静默安装 ZeroTier（别关窗口）…", CWarn);
+            int rc = RunMsi(msi, legacy ? Win7ZtVer : "");
+            Log("msiexec 退出码：" + rc + MsiCodeText(rc), (rc == 0 || rc == 3010) ? "OK" : "ERR");
+            if (rc != 0 && rc != 3010) return false;
+            // 等服务起来、CLI 应答（最多约 30 秒）
+            for (int i = 0; i < 30; i++)
+            {
+                Thread.Sleep(1000);
+                ProbeInstall();
+                if (_usable && _svcState == "Running" && _version.Length > 0)
+                {
+                    Log("ZeroTier v" + _version + " 已装好，服务在跑", "OK");
+                    return true;
+                }
+            }
+            Log("装完了，但服务 / zerotier-cli 30 秒内没应答", "ERR");
+            return false;
         }
 
         private void UninstallAll()
@@ -448,6 +620,43 @@ namespace TalsaNix
             }
             catch { }
             return null;
+        }
+
+        // Win7 / 8 / 8.1：按注册表里系统自报的内部版本号（10240 起才是 Win10）
+        private static bool IsLegacyWin()
+        {
+            try
+            {
+                using (RegistryKey k = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion"))
+                {
+                    if (k == null) return false;
+                    int build;
+                    object v = k.GetValue("CurrentBuildNumber") ?? k.GetValue("CurrentBuild");
+                    return v != null && int.TryParse(v.ToString(), out build) && build > 0 && build < 10240;
+                }
+            }
+            catch { return false; }
+        }
+
+        // 系统名称（注册表 ProductName）
+        private static string WinCaption()
+        {
+            try
+            {
+                using (RegistryKey k = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion"))
+                {
+                    object v = k == null ? null : k.GetValue("ProductName");
+                    if (v != null && v.ToString().Trim().Length > 0) return v.ToString().Trim();
+                }
+            }
+            catch { }
+            return "Windows";
+        }
+
+        // 老系统默认不开 TLS 1.2，下载 https 前打开
+        private static void EnsureTls12OnLegacy()
+        {
+            try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; } catch { }
         }
 
         // 桌面界面没了时，从官方安装包里补回来：

@@ -1,0 +1,284 @@
+// Test harness: starts the program the way Program.Main does on its own UI thread, reaches the
+// form's members by reflection, answers its dialogs the way a user would, and keeps every folder
+// the program and the stand-ins write to inside one temporary root that is removed at the end.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using TalsaNix;
+using Xunit;
+
+namespace TalsaNix.Tests
+{
+    // One temporary root per test run: the user's folders, the registry hive, the install folder
+    // and the stand-ins' input all live below it. The ZeroTier data folder is fixed by Mono
+    // (/usr/share/ZeroTier/One) and is removed with everything else when the run ends.
+    public static class Env
+    {
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "talsanix-tests-" + Process.GetCurrentProcess().Id);
+        public static readonly string Repo = FindRepo();
+        public static readonly string Stubs = Path.Combine(Repo, "stubs", "out");
+        public static readonly string UserData = Path.Combine(Root, "user");          // LocalApplicationData
+        public static readonly string ToolDir = Path.Combine(UserData, "ZeroTierMoonSetup");
+        public static readonly string ProgramFiles = Path.Combine(Root, "pf");
+        public static readonly string InstallDir = Path.Combine(ProgramFiles, "ZeroTier", "One");
+        public static readonly string Input = Path.Combine(Root, "input");
+        public static readonly string ZtData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ZeroTier", "One");
+
+        static Env()
+        {
+            Directory.CreateDirectory(Input);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", UserData);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
+            Environment.SetEnvironmentVariable("ProgramFiles(x86)", ProgramFiles);
+            Environment.SetEnvironmentVariable("ZT_STANDIN_INPUT", Input);
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(Stubs, "path") + ":" + Environment.GetEnvironmentVariable("PATH"));
+        }
+
+        public static void Init() { }
+
+        static string FindRepo()
+        {
+            string d = Path.GetDirectoryName(new Uri(typeof(Env).Assembly.CodeBase).LocalPath);
+            while (d != null && !File.Exists(Path.Combine(d, "stubs", "build"))) d = Path.GetDirectoryName(d);
+            return d;
+        }
+
+        // Stops what the run started and removes what it wrote.
+        public static void Cleanup()
+        {
+            Zt.Remove();
+            try { if (Directory.Exists(Root)) Directory.Delete(Root, true); } catch { }
+        }
+
+        public static int Run(string exe, string args, out string output)
+        {
+            var psi = new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (var p = Process.Start(psi))
+            {
+                var e = p.StandardError.ReadToEndAsync();
+                output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                output += e.Result;
+                return p.ExitCode;
+            }
+        }
+    }
+
+    // Every test class joins this collection, so the tests run one at a time and the run's
+    // folders are removed once after the last of them.
+    [CollectionDefinition("program")]
+    public class ProgramCollection : ICollectionFixture<EnvFixture> { }
+
+    public sealed class EnvFixture : IDisposable
+    {
+        public EnvFixture() { Env.Init(); }
+        public void Dispose() { Env.Cleanup(); }
+    }
+
+    // The ZeroTier One stand-in installed the way the program's own install would do it.
+    public static class Zt
+    {
+        public static string Package(string ver) { return Path.Combine(Env.Stubs, "packages", "ZeroTierOne-" + ver + ".msi"); }
+
+        public static void Install(string ver = "1.14.2")
+        {
+            Env.Init();
+            string o;
+            int rc = Env.Run("msiexec.exe", "/i \"" + Package(ver) + "\" /qn /norestart", out o);
+            Assert.True(rc == 0, "msiexec /i → " + rc + " " + o);
+        }
+
+        public static string Cli(string args)
+        {
+            string o;
+            Env.Run(Path.Combine(Env.InstallDir, "zerotier-cli.bat"), args, out o);
+            return o;
+        }
+
+        public static void Sc(string action)
+        {
+            string o;
+            Env.Run("sc.exe", action + " ZeroTierOneService", out o);
+        }
+
+        // Uninstalls the stand-in and removes anything a test left behind.
+        public static void Remove()
+        {
+            try
+            {
+                string o;
+                using (var root = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall"))
+                    if (root != null)
+                        foreach (string g in root.GetSubKeyNames()) Env.Run("msiexec.exe", "/x " + g + " /qn", out o);
+            }
+            catch { }
+            foreach (string n in new[] { "zerotier-one_x64", "zerotier_desktop_ui" })
+                foreach (var p in Process.GetProcessesByName(n)) { try { p.Kill(); } catch { } }
+            try { if (Directory.Exists(Env.ZtData)) Directory.Delete(Env.ZtData, true); } catch { }
+            try { if (Directory.Exists(Env.ProgramFiles)) Directory.Delete(Env.ProgramFiles, true); } catch { }
+        }
+
+        // Input of the ZeroTier stand-in: the networks a controller serves and the other peers.
+        public static void Controller(params string[] lines) { File.WriteAllLines(Path.Combine(Env.Input, "controller.txt"), lines); }
+        public static void Peers(params string[] lines) { File.WriteAllLines(Path.Combine(Env.Input, "peers.txt"), lines); }
+
+        // A moon file as the stand-in reads it: byte 127, the 8-byte ID, a timestamp and one root
+        // endpoint record (0x04, IPv4, port).
+        public static string MakeMoon(string dir, string id, string endpointIp, string name = null)
+        {
+            Directory.CreateDirectory(dir);
+            var b = new List<byte> { 127 };
+            for (int i = 0; i < 8; i++) b.Add(Convert.ToByte(id.Substring(i * 2, 2), 16));
+            b.AddRange(new byte[8]);
+            b.Add(4); b.AddRange(endpointIp.Split('.').Select(byte.Parse)); b.Add(0x27); b.Add(0x09);
+            string path = Path.Combine(dir, name ?? id + ".moon");
+            File.WriteAllBytes(path, b.ToArray());
+            return path;
+        }
+    }
+
+    // The program on its own UI thread, started through Program.Main.
+    public sealed class App : IDisposable
+    {
+        public MainForm Form;
+        Thread ui;
+        static readonly BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+
+        public static App Start(params string[] args)
+        {
+            Env.Init();
+            var app = new App();
+            MethodInfo main = typeof(MainForm).Assembly.GetType("TalsaNix.Program").GetMethod("Main", All);
+            app.ui = new Thread(() => main.Invoke(null, new object[] { args }));
+            app.ui.SetApartmentState(ApartmentState.STA);
+            app.ui.IsBackground = true;
+            app.ui.Start();
+            Wait(() => (app.Form = Application.OpenForms.OfType<MainForm>().FirstOrDefault()) != null && app.Form.IsHandleCreated, 20000, "form");
+            // The first detection ends by drawing the home guide.
+            app.WaitFor(() => app.Get<bool>("_homeBuilt") && !app.Get<bool>("_detecting"), 30000, "first detection");
+            return app;
+        }
+
+        public static void Wait(Func<bool> cond, int ms, string what)
+        {
+            var sw = Stopwatch.StartNew();
+            while (!cond())
+            {
+                if (sw.ElapsedMilliseconds > ms) throw new TimeoutException("waited " + ms + " ms for " + what);
+                Thread.Sleep(100);
+            }
+        }
+
+        public void WaitFor(Func<bool> cond, int ms, string what)
+        {
+            try { Wait(cond, ms, what); }
+            catch (TimeoutException e) { throw new TimeoutException(e.Message + "\nstatus: " + Status + "\nlog:\n" + LogText); }
+        }
+
+        // Waits until no run, check or detection is going on.
+        public void Idle(int ms = 120000)
+        {
+            Thread.Sleep(300);
+            WaitFor(() => !Get<bool>("_running") && !Get<bool>("_checking") && !Get<bool>("_detecting"), ms, "idle");
+        }
+
+        public T Get<T>(string name)
+        {
+            FieldInfo f = typeof(MainForm).GetField(name, All);
+            if (f != null) return (T)f.GetValue(Form);
+            return (T)typeof(MainForm).GetProperty(name, All).GetValue(Form);
+        }
+
+        public void Set(string name, object v) { typeof(MainForm).GetField(name, All).SetValue(Form, v); }
+
+        public T Ctl<T>(string name) where T : Control { return Get<T>(name); }
+
+        // Runs on the UI thread and waits for the result.
+        public object Call(string method, params object[] args)
+        {
+            MethodInfo m = typeof(MainForm).GetMethods(All).First(x => x.Name == method && x.GetParameters().Length == args.Length);
+            return Ui(() => m.Invoke(m.IsStatic ? null : Form, args));
+        }
+
+        public static object CallStatic(string method, params object[] args)
+        {
+            Env.Init();
+            MethodInfo m = typeof(MainForm).GetMethods(All).First(x => x.Name == method && x.GetParameters().Length == args.Length);
+            try { return m.Invoke(null, args); }
+            catch (TargetInvocationException e) { throw e.InnerException; }
+        }
+
+        public object Ui(Func<object> f)
+        {
+            object r = null;
+            Form.Invoke((MethodInvoker)(() => { r = f(); }));
+            return r;
+        }
+
+        // A user's click; it does not wait, so a dialog it opens can be answered.
+        public void Click(string control)
+        {
+            Control c = Get<Control>(control);
+            Form.BeginInvoke((MethodInvoker)(() =>
+            {
+                if (c is Button) ((Button)c).PerformClick();
+                else typeof(Control).GetMethod("OnClick", All).Invoke(c, new object[] { EventArgs.Empty });
+            }));
+        }
+
+        public string Status { get { return (string)Ui(() => Ctl<Label>("_status").Text); } }
+        public string LogText { get { return (string)Ui(() => Ctl<RichTextBox>("_logBox").Text); } }
+        public string Val(int i) { return (string)Ui(() => Get<Label[]>("_vals")[i].Text); }
+
+        // Answers the message box with this caption by clicking the named button.
+        public string Answer(string caption, DialogResult answer, int ms = 20000)
+        {
+            Form box = null;
+            Wait(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == caption && f.Visible)) != null, ms, "dialog " + caption);
+            string text = null;
+            box.Invoke((MethodInvoker)(() =>
+            {
+                text = string.Join("\n", box.Controls.Cast<Control>().Select(c => c.Text));
+                var buttons = (Button[])box.GetType().GetField("buttons", All).GetValue(box);
+                buttons.First(b => b != null && b.DialogResult == answer).PerformClick();
+            }));
+            return text;
+        }
+
+        // The context menu the last click opened, as its visible item texts → items.
+        public ToolStripDropDown OpenMenu()
+        {
+            ToolStripDropDown menu = null;
+            var list = (System.Collections.IList)typeof(ToolStripManager).GetField("toolstrips", All).GetValue(null);
+            Wait(() =>
+            {
+                lock (list) menu = list.Cast<object>().Select(w => w is WeakReference ? ((WeakReference)w).Target : w)
+                    .OfType<ContextMenuStrip>().LastOrDefault(m => m.Visible);
+                return menu != null;
+            }, 10000, "menu");
+            return menu;
+        }
+
+        public void ClickItem(ToolStripItemCollection items, string startsWith)
+        {
+            ToolStripItem it = null;
+            Ui(() => it = items.Cast<ToolStripItem>().First(i => i.Text.StartsWith(startsWith)));
+            Form.BeginInvoke((MethodInvoker)(() => it.PerformClick()));
+        }
+
+        public void Dispose()
+        {
+            try { if (Form != null && !Form.IsDisposed) Form.BeginInvoke((MethodInvoker)(() => Form.Close())); } catch { }
+            ui.Join(15000);
+            // Background work the program left (checks, detection) ends with the form.
+            Thread.Sleep(200);
+            try { if (Directory.Exists(Env.ToolDir)) Directory.Delete(Env.ToolDir, true); } catch { }
+        }
+    }
+}

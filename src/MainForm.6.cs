@@ -137,8 +137,8 @@ namespace TalsaNix
                 else
                 {
                     // A service that is not Running is restarted first, followed by a 1.2 second
-                    // pause before InstallMoon.
-                    if (_svcState != "Running") { Log("服务没在跑，先把服务起来", "INFO"); RestartService(); Thread.Sleep(1200); }
+                    // pause; its state is read again so that InstallMoon's gate sees it running.
+                    if (_svcState != "Running") { Log("服务没在跑，先把服务起来", "INFO"); RestartService(); Thread.Sleep(1200); _svcState = ServiceState(); }
                     moonLive = InstallMoon();
                     if (moonLive) Log("moon 文件放进去了，重启也还在", "OK");
                 }

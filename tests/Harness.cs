@@ -92,6 +92,15 @@ namespace TalsaNix.Tests
             string o;
             int rc = Env.Run("msiexec.exe", "/i \"" + Package(ver) + "\" /qn /norestart", out o);
             Assert.True(rc == 0, "msiexec /i → " + rc + " " + o);
+            App.Wait(() => Cli("info").StartsWith("200 info"), 10000, "the node service");
+        }
+
+        // A clean install: the stand-in removed and installed again, its input emptied.
+        public static void Fresh(string ver = "1.14.2")
+        {
+            Remove();
+            Controller(); Peers();
+            Install(ver);
         }
 
         public static string Cli(string args)
@@ -105,6 +114,13 @@ namespace TalsaNix.Tests
         {
             string o;
             Env.Run("sc.exe", action + " ZeroTierOneService", out o);
+        }
+
+        // Restarts the service (it reads moons.d only when it starts) and waits until it answers.
+        public static void Restart()
+        {
+            Sc("stop"); Sc("start");
+            App.Wait(() => Cli("info").StartsWith("200 info"), 10000, "the node service");
         }
 
         // Uninstalls the stand-in and removes anything a test left behind.
@@ -232,26 +248,81 @@ namespace TalsaNix.Tests
             }));
         }
 
+        // A key the user presses in a control (KeyDown as Windows Forms raises it).
+        public void Key(string control, Keys keys)
+        {
+            Control c = Get<Control>(control);
+            Ui(() => typeof(Control).GetMethod("OnKeyDown", All).Invoke(c, new object[] { new KeyEventArgs(keys) }));
+        }
+
+        // Raises an event the user's focus change would raise (OnLeave, OnGotFocus …).
+        public void Raise(string control, string onEvent)
+        {
+            Control c = Get<Control>(control);
+            Ui(() => typeof(Control).GetMethod(onEvent, All).Invoke(c, new object[] { EventArgs.Empty }));
+        }
+
         public string Status { get { return (string)Ui(() => Ctl<Label>("_status").Text); } }
         public string LogText { get { return (string)Ui(() => Ctl<RichTextBox>("_logBox").Text); } }
         public string Val(int i) { return (string)Ui(() => Get<Label[]>("_vals")[i].Text); }
 
         // Answers the message box with this caption by clicking the named button.
+        readonly HashSet<Form> answered = new HashSet<Form>();
+
         public string Answer(string caption, DialogResult answer, int ms = 20000)
         {
             Form box = null;
-            Wait(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == caption && f.Visible)) != null, ms, "dialog " + caption);
+            Wait(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == caption && f.Visible && !answered.Contains(f))) != null, ms, "dialog " + caption);
+            answered.Add(box);
             string text = null;
             box.Invoke((MethodInvoker)(() =>
             {
-                text = string.Join("\n", box.Controls.Cast<Control>().Select(c => c.Text));
+                text = (string)box.GetType().GetField("msgbox_text", All).GetValue(box);
                 var buttons = (Button[])box.GetType().GetField("buttons", All).GetValue(box);
-                buttons.First(b => b != null && b.DialogResult == answer).PerformClick();
+                buttons.First(b => b != null && b.Text.Replace("&", "") == answer.ToString()).PerformClick();
             }));
             return text;
         }
 
-        // The context menu the last click opened, as its visible item texts → items.
+        // Answers the file dialog with this title the way a user types names and clicks Open.
+        public void AnswerFiles(string title, params string[] files)
+        {
+            Form box = null;
+            Wait(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == title && f.Visible)) != null, 20000, "file dialog");
+            box.Invoke((MethodInvoker)(() =>
+            {
+                var all = Tree(box).ToList();
+                all.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = string.Join(" ", files.Select(f => "\"" + f + "\""));
+                all.OfType<Button>().First(b => b.Text.Replace("&", "") == "Open").PerformClick();
+            }));
+        }
+
+        static IEnumerable<Control> Tree(Control c)
+        {
+            foreach (Control x in c.Controls) { yield return x; foreach (Control y in Tree(x)) yield return y; }
+        }
+
+        // Clicks the ▼ of a field and, in the menu it opens, the item (or submenu items) whose
+        // text starts with the given words.
+        public void Menu(string arrow, params string[] path)
+        {
+            Click(arrow);
+            ToolStripDropDown menu = OpenMenu();
+            ToolStripItem it = null;
+            Ui(() =>
+            {
+                ToolStripItemCollection items = menu.Items;
+                foreach (string p in path)
+                {
+                    it = items.Cast<ToolStripItem>().FirstOrDefault(i => i.Text.StartsWith(p));
+                    if (it == null) throw new InvalidOperationException("no item \"" + p + "\" in: " + string.Join(" | ", items.Cast<ToolStripItem>().Select(i => i.Text)));
+                    if (it is ToolStripMenuItem) items = ((ToolStripMenuItem)it).DropDownItems;
+                }
+                return null;
+            });
+            Form.BeginInvoke((MethodInvoker)(() => { menu.Close(); it.PerformClick(); }));
+        }
+
         public ToolStripDropDown OpenMenu()
         {
             ToolStripDropDown menu = null;
@@ -263,13 +334,6 @@ namespace TalsaNix.Tests
                 return menu != null;
             }, 10000, "menu");
             return menu;
-        }
-
-        public void ClickItem(ToolStripItemCollection items, string startsWith)
-        {
-            ToolStripItem it = null;
-            Ui(() => it = items.Cast<ToolStripItem>().First(i => i.Text.StartsWith(startsWith)));
-            Form.BeginInvoke((MethodInvoker)(() => it.PerformClick()));
         }
 
         public void Dispose()

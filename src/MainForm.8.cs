@@ -242,7 +242,7 @@ namespace TalsaNix
 
         private void OpenDataDir()
         {
-            try { if (!string.IsNullOrEmpty(_dataDir) && Directory.Exists(_dataDir)) Process.Start("explorer.exe", _dataDir); }
+            try { if (!string.IsNullOrEmpty(_dataDir) && Directory.Exists(_dataDir)) Process.Start("explorer.exe", "\"" + _dataDir + "\""); }
             catch { }
         }
 

@@ -72,12 +72,8 @@ namespace TalsaNix
                 try
                 {
                     int colon = pc.LastIndexOf(':');
-                    using (TcpClient tc = new TcpClient())
-                    {
-                        IAsyncResult ar = tc.BeginConnect(pc.Substring(0, colon), int.Parse(pc.Substring(colon + 1)), null, null);
-                        if (!ar.AsyncWaitHandle.WaitOne(400) || !tc.Connected) continue;
-                        tc.EndConnect(ar);
-                    }
+                    // 都是本机端口：有代理就立刻连上，没有就立刻被拒（抛出），不用另外等
+                    using (TcpClient tc = new TcpClient()) tc.Connect(pc.Substring(0, colon), int.Parse(pc.Substring(colon + 1)));
                     labels.Add("本机代理 " + pc); proxies.Add(pc);
                 }
                 catch { }

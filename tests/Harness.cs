@@ -52,6 +52,7 @@ namespace TalsaNix.Tests
         // Stops what the run started and removes what it wrote.
         public static void Cleanup()
         {
+            Web.Stop();
             Zt.Remove();
             try { if (Directory.Exists(Root)) Directory.Delete(Root, true); } catch { }
         }
@@ -156,6 +157,51 @@ namespace TalsaNix.Tests
             string path = Path.Combine(dir, name ?? id + ".moon");
             File.WriteAllBytes(path, b.ToArray());
             return path;
+        }
+    }
+
+    // The download stand-in on 127.0.0.1:7890, serving Root/www under a test CA that the run
+    // trusts in its own XDG_CONFIG_HOME.
+    public static class Web
+    {
+        public static readonly string Www = Path.Combine(Env.Root, "www");
+        static Process proxy;
+
+        public static void Start()
+        {
+            if (proxy != null) return;
+            string ca = Path.Combine(Env.Root, "ca"), o;
+            Assert.Equal(0, Env.Run(Path.Combine(Env.Repo, "stubs", "mkca"), ca, out o));
+            Env.Run("cert-sync", "--user " + Path.Combine(ca, "ca.crt"), out o);
+            Serve("download.zerotier.com/dist/ZeroTier One.msi", Zt.Package("1.14.2"));
+            Serve("download.zerotier.com/RELEASES/1.6.6/dist/ZeroTierOne.msi", Zt.Package("1.6.6"));
+            Tag("1.14.2");
+            proxy = Process.Start(new ProcessStartInfo("mono", Path.Combine(Env.Stubs, "proxy.exe") + " " + Www + " " + ca + " 7890") { UseShellExecute = false, RedirectStandardOutput = true });
+            proxy.OutputDataReceived += delegate { };
+            proxy.BeginOutputReadLine();
+            App.Wait(() => { try { using (new System.Net.Sockets.TcpClient("127.0.0.1", 7890)) return true; } catch { return false; } }, 10000, "the proxy");
+        }
+
+        public static void Stop()
+        {
+            if (proxy == null) return;
+            try { proxy.Kill(); proxy.WaitForExit(5000); } catch { }
+            proxy = null;
+        }
+
+        public static void Serve(string hostPath, string file)
+        {
+            string dst = Path.Combine(Www, hostPath);
+            Directory.CreateDirectory(Path.GetDirectoryName(dst));
+            File.Copy(file, dst, true);
+        }
+
+        // The release that the GitHub API names as the latest ZeroTier.
+        public static void Tag(string ver)
+        {
+            string dst = Path.Combine(Www, "api.github.com/repos/zerotier/ZeroTierOne/releases/latest");
+            Directory.CreateDirectory(Path.GetDirectoryName(dst));
+            File.WriteAllText(dst, "{\"tag_name\":\"" + ver + "\"}");
         }
     }
 

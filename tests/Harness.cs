@@ -382,12 +382,137 @@ namespace TalsaNix.Tests
             return menu;
         }
 
+        // Where a control's centre is on the screen; a copy of the program run on its own shows
+        // the same window at the same place.
+        public System.Drawing.Point ScreenOf(string control)
+        {
+            Control c = Get<Control>(control);
+            return (System.Drawing.Point)Ui(() => c.PointToScreen(new System.Drawing.Point(c.Width / 2, c.Height / 2)));
+        }
+
+        // The screen points of the items along a menu path, as this window shows them.
+        public List<System.Drawing.Point> MenuPoints(string arrow, params string[] path)
+        {
+            Click(arrow);
+            ToolStripDropDown menu = OpenMenu();
+            var pts = new List<System.Drawing.Point>();
+            Ui(() =>
+            {
+                ToolStripDropDown dd = menu;
+                foreach (string p in path)
+                {
+                    ToolStripItem it = dd.Items.Cast<ToolStripItem>().FirstOrDefault(i => i.Text.StartsWith(p));
+                    if (it == null) throw new InvalidOperationException("no item \"" + p + "\" in: " + string.Join(" | ", dd.Items.Cast<ToolStripItem>().Select(i => i.Text)));
+                    var b = it.Bounds;
+                    pts.Add(dd.PointToScreen(new System.Drawing.Point(b.X + b.Width / 2, b.Y + b.Height / 2)));
+                    if (it is ToolStripMenuItem && ((ToolStripMenuItem)it).HasDropDownItems) { ((ToolStripMenuItem)it).ShowDropDown(); dd = ((ToolStripMenuItem)it).DropDown; }
+                }
+                menu.Close();
+                return null;
+            });
+            return pts;
+        }
+
         public void Dispose()
         {
             try { if (Form != null && !Form.IsDisposed) Form.BeginInvoke((MethodInvoker)(() => Form.Close())); } catch { }
             ui.Join(15000);
             // Background work the program left (checks, detection) ends with the form.
             Thread.Sleep(200);
+            try { if (Directory.Exists(Env.ToolDir)) Directory.Delete(Env.ToolDir, true); } catch { }
+        }
+    }
+}
+
+namespace TalsaNix.Tests
+{
+    // A copy of the built program in a folder of its own, run as its own process: the jobs that
+    // rewrite or replace the program's exe work on it, never on the test host. It is driven with
+    // the X pointer and keyboard (xdotool), as a user would.
+    public sealed class Exe : IDisposable
+    {
+        static int n;
+        public readonly string Dir, File;
+
+        public Exe(string name = "TalsaNix.exe", byte[] package = null)
+        {
+            Dir = Path.Combine(Env.Root, "exe" + (++n));
+            Directory.CreateDirectory(Dir);
+            string built = Path.GetDirectoryName(new Uri(typeof(MainForm).Assembly.CodeBase).LocalPath);
+            foreach (string f in new[] { "TalsaNix.exe.config", "ZtStandIn.ServiceProcess.dll" })
+                System.IO.File.Copy(Path.Combine(built, f), Path.Combine(Dir, f));
+            File = Path.Combine(Dir, name);
+            byte[] exe = System.IO.File.ReadAllBytes(Path.Combine(built, "TalsaNix.exe"));
+            System.IO.File.WriteAllBytes(File, package == null ? exe : Bundle(exe, package));
+        }
+
+        // exe + package blob + length + CRC + magic, the layout BuildBundle writes.
+        public static byte[] Bundle(byte[] exe, byte[] blob)
+        {
+            var magic = (byte[])typeof(MainForm).GetField("PkgMagic", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            return exe.Concat(blob).Concat(BitConverter.GetBytes(blob.Length))
+                .Concat(BitConverter.GetBytes((uint)App.CallStatic("Crc32", blob))).Concat(magic).ToArray();
+        }
+
+        public static byte[] Blob(List<string> nets, List<byte[]> moons, List<string> names)
+        {
+            return (byte[])App.CallStatic("BuildPkgBlob", nets, moons, names);
+        }
+
+        // The package the exe file carries now, or null.
+        public byte[] Package()
+        {
+            object[] a = { System.IO.File.ReadAllBytes(File), null, 0 };
+            return (bool)App.CallStatic("TryTakePackage", a) ? (byte[])a[1] : null;
+        }
+
+        public void Start(params string[] args)
+        {
+            Process.Start(new ProcessStartInfo("mono", "\"" + File + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            WaitWindow();
+        }
+
+        // Waits until a copy of the program from this folder shows its window.
+        public void WaitWindow()
+        {
+            App.Wait(() => Running().Count > 0, 20000, "the program from " + Dir);
+            App.Wait(() => { string o; Env.Run("xdotool", "search --onlyvisible --name \"ZeroTier Moon\"", out o); return o.Trim().Length > 0; }, 20000, "its window");
+            Thread.Sleep(2500);
+        }
+
+        // The processes running a program from this folder (the copy, a restarted one).
+        public List<int> Running()
+        {
+            var r = new List<int>();
+            foreach (string d in Directory.GetDirectories("/proc"))
+            {
+                int pid;
+                if (!int.TryParse(Path.GetFileName(d), out pid) || pid == Process.GetCurrentProcess().Id) continue;
+                try { if (System.IO.File.ReadAllText(Path.Combine(d, "cmdline")).Contains(Dir + "/")) r.Add(pid); } catch { }
+            }
+            return r;
+        }
+
+        public void Click(System.Drawing.Point p)
+        {
+            string o;
+            Env.Run("xdotool", "mousemove " + p.X + " " + p.Y + " click 1", out o);
+            Thread.Sleep(700);
+        }
+
+        public void Key(string keys)
+        {
+            string o;
+            Thread.Sleep(1000);
+            Env.Run("xdotool", "key " + keys, out o);
+        }
+
+        public void Dispose()
+        {
+            foreach (int pid in Running()) { try { Process.GetProcessById(pid).Kill(); } catch { } }
+            foreach (string f in Directory.GetFiles(Path.GetTempPath(), "talsanix-bundle-apply*.exe")) { try { System.IO.File.Delete(f); } catch { } }
+            try { Directory.Delete(Dir, true); } catch { }
             try { if (Directory.Exists(Env.ToolDir)) Directory.Delete(Env.ToolDir, true); } catch { }
         }
     }

@@ -222,6 +222,15 @@ namespace TalsaNix
                     };
                     m.Items.Add(it);
                 }
+                // 「装 moon」：已添加的一次全装上，只重启一次服务
+                if (_pendMoons.Count > 0)
+                {
+                    ToolStripMenuItem all = new ToolStripMenuItem("装 moon（" + _pendMoons.Count + " 个）");
+                    all.ToolTipText = "点一下：把已添加的 moon 全部装进 moons.d（只重启一次服务）";
+                    if (!canMove) { all.Enabled = false; all.ToolTipText = "ZeroTier 没装或服务没在跑，先把它装好/启动起来才能装 moon"; }
+                    all.Click += delegate(object s, EventArgs e) { PutPendingMoons(); };
+                    m.Items.Add(all);
+                }
 
                 // exe 里集成的 moon（可能多个），逐个列出来，每个都能单独装
                 if (_pkgMoonList.Count > 0)

@@ -123,6 +123,42 @@ namespace TalsaNix.Tests
             }
         }
 
+        // J10: 装 moon installs every added moon with one service restart.
+        [Fact]
+        public void InstallAllAddedMoonsAtOnce()
+        {
+            Zt.Fresh();
+            string a = Zt.MakeMoon(Path.Combine(Env.Root, "pick"), MoonA, "127.0.0.1");
+            string b = Zt.MakeMoon(Path.Combine(Env.Root, "pick"), MoonB, "127.0.0.2");
+            Params("moonpending=" + a, "moonpending=" + b);
+            using (var app = App.Start())
+            {
+                app.Menu("_ddMoon", "装 moon（2 个）");
+                app.WaitFor(() => app.Get<bool>("_running"), 10000, "install start");
+                app.Idle();
+                Assert.Equal("装好了：2 个 moon 已放进 moons.d，服务里现在认到 2 个", app.Status);
+                Assert.True(File.Exists(Moons(MoonA)) && File.Exists(Moons(MoonB)));
+                Assert.Single(System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(ToolFile("install.log")), "正在停止服务"));
+                Assert.Empty(app.Get<List<string>>("_pendMoons"));
+            }
+        }
+
+        // J10 when the added files have gone and nothing else is picked.
+        [Fact]
+        public void InstallAllWithTheAddedFilesGoneWarns()
+        {
+            Zt.Fresh();
+            string a = Zt.MakeMoon(Path.Combine(Env.Root, "pick"), MoonA, "127.0.0.1");
+            Params("moonpending=" + a);
+            using (var app = App.Start())
+            {
+                File.Delete(a);
+                app.Menu("_ddMoon", "装 moon（1 个）");
+                app.WaitFor(() => app.Status == "还没选 moon：先点「选择 moon 文件」挑一个或多个 .moon", 5000, "the warning");
+                Assert.False(Directory.Exists(Path.Combine(Env.ZtData, "moons.d")) && Directory.GetFiles(Path.Combine(Env.ZtData, "moons.d")).Length > 0);
+            }
+        }
+
         // J9: install a bundled moon taken from the inherit copy, then delete the moon file after
         // its confirmation.
         [Fact]

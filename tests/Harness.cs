@@ -135,8 +135,18 @@ namespace TalsaNix.Tests
                         foreach (string g in root.GetSubKeyNames()) Env.Run("msiexec.exe", "/x " + g + " /qn", out o);
             }
             catch { }
-            foreach (string n in new[] { "zerotier-one_x64", "zerotier_desktop_ui" })
-                foreach (var p in Process.GetProcessesByName(n)) { try { p.Kill(); } catch { } }
+            // Whatever ZeroTier process the run started (a client copied into the data folder
+            // included) inherited its input folder.
+            foreach (string d in Directory.GetDirectories("/proc"))
+            {
+                try
+                {
+                    if (File.ReadAllText(Path.Combine(d, "cmdline")).Contains("zerotier")
+                        && File.ReadAllText(Path.Combine(d, "environ")).Contains("ZT_STANDIN_INPUT=" + Env.Input + "\0"))
+                        Process.GetProcessById(int.Parse(Path.GetFileName(d))).Kill();
+                }
+                catch { }
+            }
             try { if (Directory.Exists(Env.ZtData)) Directory.Delete(Env.ZtData, true); } catch { }
             try { if (Directory.Exists(Env.ProgramFiles)) Directory.Delete(Env.ProgramFiles, true); } catch { }
         }

@@ -743,25 +743,15 @@ namespace TalsaNix
             return all.Count > 0 ? all[0] : null;
         }
 
-        // SweepSubnets 要 ping 的地址数（同一套规则：前缀不对按 /24，超过 1024 个地址的段只扫它所在的 /24）
+        // SweepSubnets 要 ping 的地址数
         private static int SegAddrCount(List<KeyValuePair<string, int>> segs)
         {
-            Dictionary<uint, bool> seen = new Dictionary<uint, bool>();
-            foreach (KeyValuePair<string, int> seg in segs)
-            {
-                int len = (seg.Value > 0 && seg.Value <= 32) ? seg.Value : 24;
-                uint mask = MaskOf(len);
-                long n = (~mask) + 1L;
-                if (n > 1024) { mask = MaskOf(24); n = 256; }
-                uint net = Ip4Uint(seg.Key) & mask;
-                // 段够大时去掉网络地址和广播地址，/31、/32 每个地址都算
-                for (long i = n > 2 ? 1 : 0; i < (n > 2 ? n - 1 : n); i++) seen[(uint)(net + i)] = true;
-            }
-            return seen.Count;
+            return SegHosts(segs).Count;
         }
 
-        // 把这些网段里的每个主机地址都 ping 一遍（每批 128 个），返回应答了的地址 → 毫秒
-        private static Dictionary<string, int> SweepSubnets(List<KeyValuePair<string, int>> segs, int timeoutMs)
+        // 这些网段里的主机地址（不重复）：前缀不对按 /24，超过 1024 个地址的段只取它所在的 /24，
+        // 和 CheckWork 报网段时一个规矩；段够大时去掉网络地址和广播地址，/31、/32 每个地址都算
+        private static List<string> SegHosts(List<KeyValuePair<string, int>> segs)
         {
             List<string> all = new List<string>();
             Dictionary<uint, bool> seen = new Dictionary<uint, bool>();
@@ -779,6 +769,13 @@ namespace TalsaNix
                     seen[a] = true; all.Add(UintIp4(a));
                 }
             }
+            return all;
+        }
+
+        // 把这些网段里的每个主机地址都 ping 一遍（每批 128 个），返回应答了的地址 → 毫秒
+        private static Dictionary<string, int> SweepSubnets(List<KeyValuePair<string, int>> segs, int timeoutMs)
+        {
+            List<string> all = SegHosts(segs);
             Dictionary<string, int> live = new Dictionary<string, int>();
             for (int b = 0; b < all.Count; b += 128)
             {

@@ -85,7 +85,6 @@ namespace TalsaNix.Tests
         public void ClearOnAPlainExeClearsTheFields()
         {
             Zt.Remove();
-            File.WriteAllLines(Path.Combine(Env.Root, "params.txt"), new string[0]);
             Directory.CreateDirectory(Env.ToolDir);
             File.WriteAllLines(ToolFile("params.txt"), new[] { "netpending=" + Office });
             using (var app = App.Start("-net", Lab))

@@ -285,10 +285,10 @@ namespace TalsaNix
                 var l = RunCli("-j listnetworks", 12000);
                 if (!string.IsNullOrEmpty(l) && l.IndexOf(_netId) >= 0)
                 {
-                    int idx = l.IndexOf("assignedAddresses");
-                    // The check reads the first assignedAddresses key anywhere in the output,
-                    // taking at most 500 characters from it.
-                    string seg = idx >= 0 ? l.Substring(idx, Math.Min(500, l.Length - idx)) : "";
+                    // The check reads the assignedAddresses of the entry that holds the ID: the
+                    // CLI lists an entry's keys alphabetically, so it stands before the entry's id.
+                    int at = l.IndexOf(_netId), idx = l.LastIndexOf("assignedAddresses", at);
+                    string seg = idx >= 0 ? l.Substring(idx, at - idx) : "";
                     bool empty = Regex.IsMatch(seg, @"assignedAddresses""\s*:\s*\[\s*\]");
                     if (idx >= 0 && !empty) { string a = ""; var m = Regex.Match(seg, @"""([0-9]{1,3}(\.[0-9]{1,3}){3}/[0-9]+)"""); if (m.Success) a = m.Groups[1].Value; Log("网络已就绪，已分配地址：" + (a.Length > 0 ? a : "（见 listnetworks）"), "OK"); return true; }
                     // The i == 3 test logs the interim message once, on the fourth poll.

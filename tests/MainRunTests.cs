@@ -135,5 +135,34 @@ namespace TalsaNix.Tests
                 Assert.Contains(Private + " - ", nets);
             }
         }
+
+        // J3 with several networks joined: the configured network is judged by its own entry of
+        // the listing, so it is logged with its own address, and one that waits for
+        // authorisation, listed after networks that have addresses, is not reported ready.
+        [Fact]
+        public void EachNetworkIsJudgedByItsOwnAddresses()
+        {
+            Zt.Fresh();
+            Zt.Controller(Lab + " lab 127.0.10.9/29", Office + " office 127.0.20.18/28");
+            Zt.MakeMoon(Path.Combine(Env.ZtData, "moons.d"), "000000c0ffee1234", "127.0.0.1");
+            Zt.Restart();
+            Zt.Cli("join " + Lab);
+            using (var app = App.Start("-net", Office))
+            {
+                app.Click("_btnStart");
+                app.WaitFor(() => app.Get<bool>("_running"), 10000, "run start");
+                app.Idle();
+                Assert.Contains("网络已就绪，已分配地址：127.0.20.18/28", app.LogText);
+                int first = app.LogText.Length;
+                app.Ui(() => app.Ctl<TextBox>("_tbNet").Text = Private);
+                app.Click("_btnStart");
+                app.WaitFor(() => app.Get<bool>("_running"), 10000, "second run start");
+                app.Idle();
+                string log = app.LogText.Substring(first);
+                Assert.DoesNotContain("网络已就绪", log);
+                Assert.Contains("join 已提交，但暂未拿到 IP", log);
+                Assert.Equal("moon 已加入；网络还没完全就绪（详见日志）", app.Status);
+            }
+        }
     }
 }

@@ -42,7 +42,7 @@ namespace TalsaNix.Tests
                 // With no source the run can end within one poll of _running, so the wait is for
                 // the status it leaves behind; the 5 s detection, which would soon put the status
                 // back, is stopped first.
-                app.Ui(() => { app.Get<System.Windows.Forms.Timer>("_tick").Stop(); return null; });
+                app.StopDetection();
                 app.Click("_btnInstall");
                 app.WaitFor(() => app.Status == "ZeroTier 自动安装失败，请手动安装后重试", 60000, "install failure");
                 Assert.Contains("所有下载源都试过，都下不动", app.LogText);

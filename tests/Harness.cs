@@ -318,6 +318,9 @@ namespace TalsaNix.Tests
             Ui(() => typeof(Control).GetMethod(onEvent, All).Invoke(c, new object[] { EventArgs.Empty }));
         }
 
+        // Stops the 5 s detection, which would soon put its own line over a run's final status.
+        public void StopDetection() { Ui(() => { Get<System.Windows.Forms.Timer>("_tick").Stop(); return null; }); }
+
         public string Status { get { return (string)Ui(() => Ctl<Label>("_status").Text); } }
         public string LogText { get { return (string)Ui(() => Ctl<RichTextBox>("_logBox").Text); } }
         public string Val(int i) { return (string)Ui(() => Get<Label[]>("_vals")[i].Text); }

@@ -18,9 +18,9 @@ namespace TalsaNix.Tests
             using (var app = App.Start())
             {
                 Assert.True(File.Exists(Path.Combine(Env.ToolDir, "params.txt")));
-                // Once the run ends, the 5 s detection would put 「未检测到 ZeroTier One…」 over the
-                // final status before it is read; it is stopped first.
-                app.Ui(() => { app.Get<System.Windows.Forms.Timer>("_tick").Stop(); return null; });
+                // Once the run ends, the detection would put 「未检测到 ZeroTier One…」 over the
+                // final status before it is read.
+                app.StopDetection();
                 app.Click("_btnUninstall");
                 app.Answer("一键卸载", DialogResult.OK);
                 Assert.StartsWith("卸载完成。", app.Answer("一键卸载", DialogResult.OK, 60000));

@@ -350,10 +350,10 @@ namespace TalsaNix.Tests
             Wait(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == title && f.Visible)) != null, 20000, "file dialog");
             box.Invoke((MethodInvoker)(() =>
             {
-                var all = Tree(box).ToList();
-                all.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = string.Join(" ", files.Select(f => "\"" + f + "\""));
-                all.OfType<Button>().First(b => b.Text.Replace("&", "") == "Open").PerformClick();
+                Tree(box).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = string.Join(" ", files.Select(f => "\"" + f + "\""));
             }));
+            // Like Click, it does not wait: a message box the dialog opens must not hold the test.
+            box.BeginInvoke((MethodInvoker)(() => Tree(box).OfType<Button>().First(b => b.Text.Replace("&", "") == "Open").PerformClick()));
         }
 
         static IEnumerable<Control> Tree(Control c)

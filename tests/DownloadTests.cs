@@ -89,7 +89,9 @@ namespace TalsaNix.Tests
                 app.WaitFor(() => (bool)app.Ui(() => app.Ctl<System.Windows.Forms.Button>("_btnZtUpd").Visible), 30000, "the upgrade button");
                 Assert.Equal("升级 ZeroTier 1.14.2", (string)app.Ui(() => app.Ctl<System.Windows.Forms.Button>("_btnZtUpd").Text));
                 app.Click("_btnZtUpd");
-                app.WaitFor(() => app.Status == "ZeroTier 已升级到 v1.14.2", 120000, "the upgrade");
+                // The upgrade starts a detection just before its final status, which that
+                // detection soon replaces.
+                app.WaitFor(() => app.Shown("ZeroTier 已升级到 v1.14.2"), 120000, "the upgrade");
                 app.WaitFor(() => app.Val(0) == "已安装 v1.14.2 · 64 位", 20000, "the new version in the grid");
                 Assert.False((bool)app.Ui(() => app.Ctl<System.Windows.Forms.Button>("_btnZtUpd").Visible));
                 Assert.Contains("000000c0ffee1234", Zt.Cli("listmoons"));

@@ -232,6 +232,7 @@ namespace TalsaNix.Tests
             app.ui.IsBackground = true;
             app.ui.Start();
             Wait(() => (app.Form = Application.OpenForms.OfType<MainForm>().FirstOrDefault()) != null && app.Form.IsHandleCreated, 20000, "form");
+            app.Ui(() => { app.Ctl<Label>("_status").TextChanged += (s, e) => { lock (app.shown) app.shown.Add(((Label)s).Text); }; return null; });
             // The first detection ends by drawing the home guide.
             app.WaitFor(() => app.Get<bool>("_homeBuilt") && !app.Get<bool>("_detecting"), 30000, "first detection");
             return app;
@@ -322,6 +323,11 @@ namespace TalsaNix.Tests
         public void StopDetection() { Ui(() => { Get<System.Windows.Forms.Timer>("_tick").Stop(); return null; }); }
 
         public string Status { get { return (string)Ui(() => Ctl<Label>("_status").Text); } }
+
+        // Whether the status line has shown this text since the start, even if a detection has
+        // put its own line over it since.
+        readonly List<string> shown = new List<string>();
+        public bool Shown(string status) { lock (shown) return shown.Contains(status); }
         public string LogText { get { return (string)Ui(() => Ctl<RichTextBox>("_logBox").Text); } }
         public string Val(int i) { return (string)Ui(() => Get<Label[]>("_vals")[i].Text); }
 

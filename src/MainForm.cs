@@ -228,6 +228,7 @@ namespace TalsaNix
                     Status("正在静默安装 ZeroTier " + ver + "（别关窗口）…", CWarn);
                     int code = RunMsi(msi, ver);
                     Log("msiexec 退出码：" + code + (code == 3010 ? "（需要重启系统，但服务一般能先起来）" : ""), code == 0 || code == 3010 ? "OK" : "WARN");
+                    if (code != 0 && code != 3010) { Status("升级失败：msiexec 退出码 " + code + MsiCodeText(code) + "，详见日志", CErr); return; }
                     Thread.Sleep(1500);
                     ProbeInstall();
                     Log("安装后版本：v" + (_version.Length > 0 ? _version : "？") + "    " + (_arch.Length > 0 ? _arch : ""), "OK");

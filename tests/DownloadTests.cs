@@ -73,8 +73,9 @@ namespace TalsaNix.Tests
             finally { Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Microsoft\Windows NT", false); }
         }
 
-        // J19: an older install and a newer release: the button shows, the upgrade installs the
-        // newer package and keeps moons and networks.
+        // J19: an older install and a newer release: the button shows, a package that can't be
+        // installed fails the upgrade, a good one installs the newer release and keeps moons and
+        // networks.
         [Fact]
         public void UpgradeInstallsTheNewerReleaseAndKeepsMoonsAndNetworks()
         {
@@ -88,6 +89,19 @@ namespace TalsaNix.Tests
             {
                 app.WaitFor(() => (bool)app.Ui(() => app.Ctl<System.Windows.Forms.Button>("_btnZtUpd").Visible), 30000, "the upgrade button");
                 Assert.Equal("升级 ZeroTier 1.14.2", (string)app.Ui(() => app.Ctl<System.Windows.Forms.Button>("_btnZtUpd").Text));
+                // A package that msiexec can't open fails the upgrade and leaves the button.
+                string broken = Path.Combine(Env.Root, "broken.msi");
+                File.WriteAllText(broken, "not a package");
+                Web.Serve("download.zerotier.com/dist/ZeroTier One.msi", broken);
+                try
+                {
+                    app.Click("_btnZtUpd");
+                    app.WaitFor(() => app.Shown("升级失败：msiexec 退出码 83，详见日志"), 120000, "the failed upgrade");
+                    app.WaitFor(() => (bool)app.Ui(() => app.Ctl<System.Windows.Forms.Button>("_btnZtUpd").Enabled), 10000, "the upgrade's end");
+                    Assert.True((bool)app.Ui(() => app.Ctl<System.Windows.Forms.Button>("_btnZtUpd").Visible));
+                    Assert.Equal("已安装 v1.6.6 · 64 位", app.Val(0));
+                }
+                finally { Web.Serve("download.zerotier.com/dist/ZeroTier One.msi", Zt.Package("1.14.2")); }
                 app.Click("_btnZtUpd");
                 // The upgrade starts a detection just before its final status, which that
                 // detection soon replaces.

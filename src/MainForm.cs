@@ -356,7 +356,7 @@ namespace TalsaNix
                     CarryPackageTo(dst);
                     Status("新版本已就位，正在启动新程序…", COk);
                     try { RememberCleanup(Application.ExecutablePath); Process.Start(dst, "--cleanup \"" + Application.ExecutablePath + "\""); }
-                    catch (Exception ex) { Log("启动新版本失败：" + ex.Message, "ERR"); }
+                    catch (Exception ex) { Log("启动新版本失败：" + ex.Message, "ERR"); throw; }
                     Thread.Sleep(600);
                     Ui(() => Close());
                 }

@@ -217,6 +217,7 @@ namespace TalsaNix
                         object gate3 = new object();
                         List<Thread> tds = new List<Thread>();
                         int fixedCnt = 0;
+                        bool late = false;
                         foreach (string ipx in needFix)
                         {
                             // The loop variable is copied so each delegate captures its own
@@ -227,9 +228,10 @@ namespace TalsaNix
                                 string mac = ArpMacOf(ip);
                                 if (mac == null) return;
                                 // The threads share ipsByMac and fixedCnt, so every update happens
-                                // under gate3.
+                                // under gate3; an answer after the deadline is dropped.
                                 lock (gate3)
                                 {
+                                    if (late) return;
                                     if (!ipsByMac.ContainsKey(mac)) ipsByMac[mac] = new List<string>();
                                     if (!ipsByMac[mac].Contains(ip)) ipsByMac[mac].Add(ip);
                                     fixedCnt++;
@@ -241,14 +243,15 @@ namespace TalsaNix
                         }
                         // All threads share one 2-second deadline: each Join waits only for the
                         // time left, so the total wait stays near 2 s however many threads were
-                        // started. Background threads do not keep the process alive.
+                        // started. Background threads do not keep the process alive; those still
+                        // running find late set and leave ipsByMac alone.
                         DateTime end3 = DateTime.Now.AddSeconds(2.0);
                         foreach (Thread td in tds)
                         {
                             int left = (int)(end3 - DateTime.Now).TotalMilliseconds;
                             if (left > 0) { try { td.Join(left); } catch { } }
                         }
-                        fixedByArp = fixedCnt;
+                        lock (gate3) { late = true; fixedByArp = fixedCnt; }
                     }
                     // arpCount is taken before the local adapter MACs are removed.
                     arpCount = ipsByMac.Count;
@@ -644,9 +647,9 @@ namespace TalsaNix
         }
 
         /// <summary>
-        /// Asks the Windows SendARP call for the MAC of one address, with source 0. A non-zero
-        /// result, a reply shorter than 6 bytes, an all-zero MAC or any exception gives null, so
-        /// one bad address loses only its own entry.
+        /// Asks the Windows SendARP call for the MAC of one address, passed in network byte order
+        /// as SendARP takes it, with source 0. A non-zero result, a reply shorter than 6 bytes, an
+        /// all-zero MAC or any exception gives null, so one bad address loses only its own entry.
         /// </summary>
         private static string ArpMacOf(string ip)
         {
@@ -654,7 +657,7 @@ namespace TalsaNix
             {
                 byte[] mac = new byte[6];
                 uint len = 6;
-                if (SendARP(Ip4Uint(ip), 0, mac, ref len) != 0 || len < 6) return null;
+                if (SendARP((uint)System.Net.IPAddress.HostToNetworkOrder((int)Ip4Uint(ip)), 0, mac, ref len) != 0 || len < 6) return null;
                 bool allZero = true;
                 for (int i = 0; i < 6; i++) if (mac[i] != 0) allZero = false;
                 if (allZero) return null;

@@ -470,6 +470,7 @@ namespace TalsaNix
                         Process p = Process.Start(psi);
                         p.WaitForExit(180000);
                         Log("卸载程序已退出" + (p.HasExited ? "（" + p.ExitCode + "）" : "（超时）"), "OK");
+                        p.Dispose();
                         Thread.Sleep(2000);
                     }
                     else Log("没找到 ZeroTier 的卸载入口，可能本来就没装", "WARN");
@@ -488,19 +489,19 @@ namespace TalsaNix
                     if (Directory.Exists(dd)) { Directory.Delete(dd, true); Log("已删除数据目录：" + dd, "OK"); }
                     else Log("数据目录本来就不存在，跳过", "INFO");
                 }
-                catch (Exception e) { Log("删数据目录失败（可能有文件被占用）：" + e.Message, "WARN"); }
+                catch (Exception e) { Log("删数据目录失败（可能有文件被占用）：" + e.Message, "WARN"); leftover = true; }
 
                 // ④ 快捷方式
                 int n = DeleteTalsaNixShortcuts();
                 if (n > 0) Log("已删除 " + n + " 个指向本工具的快捷方式", "OK");
                 else Log("桌面和开始菜单里没有本工具的快捷方式", "INFO");
 
-                Status("卸载完成", COk);
+                Status(leftover ? "卸载完成，但还有没清掉的，详见日志" : "卸载完成", leftover ? CWarn : COk);
                 Log("卸载完成。本程序文件保留在：" + Application.ExecutablePath + "，可以直接删除", "OK");
                 Ui(delegate
                 {
-                    MessageBox.Show("卸载完成。\r\n\r\nZeroTier 客户端、网络配置与 moon、本工具的数据目录、快捷方式都已清理。\r\n本程序文件保留在：\r\n" + Application.ExecutablePath + "\r\n可以直接删掉它。",
-                        "一键卸载", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    MessageBox.Show((leftover ? "卸载完成，但还有没清掉的（详见日志），重启机器后再点一次。" : "卸载完成。\r\n\r\nZeroTier 客户端、网络配置与 moon、本工具的数据目录、快捷方式都已清理。") + "\r\n本程序文件保留在：\r\n" + Application.ExecutablePath + "\r\n可以直接删掉它。",
+                        "一键卸载", MessageBoxButtons.OK, leftover ? MessageBoxIcon.Warning : MessageBoxIcon.Information);
                 });
             }
             catch (Exception e)

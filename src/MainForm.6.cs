@@ -268,7 +268,7 @@ namespace TalsaNix
                     if (okd) done.Add(id);
                 }
                 // 逐个成功才从"已添加"移出，失败的留着
-                for (int k = 0; k < done.Count; k++) _pendNets.Remove(done[k]);
+                Ui(delegate { for (int k = 0; k < done.Count; k++) _pendNets.Remove(done[k]); });
                 // SaveParams is called only when at least one ID has left the pending list.
                 if (done.Count > 0) { SaveParams(); Log("已加入 " + done.Count + " 个「已添加」的网络，待加入列表剩 " + _pendNets.Count + " 个", "OK"); }
             }

@@ -623,7 +623,7 @@ namespace TalsaNix
                             okN++; putDone.Add(s);
                         } catch (Exception ex) { Log("写 " + Path.GetFileName(s) + " 失败：" + ex.Message, "ERR"); }
                     }
-                    for (int i = 0; i < putDone.Count; i++) _pendMoons.Remove(putDone[i]);
+                    Ui(delegate { for (int i = 0; i < putDone.Count; i++) _pendMoons.Remove(putDone[i]); });
                     // The pending list is saved right after the removal and before the service
                     // restart.
                     SaveParams();

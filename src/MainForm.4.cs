@@ -443,6 +443,9 @@ namespace TalsaNix
                 // The menu is built anew each time it opens, so the counts and labels match the
                 // lists at that moment.
                 var menu = new ContextMenuStrip { Font = new Font("Microsoft YaHei UI", 9f), ShowImageMargin = false };
+                // The last menu shown, of either ▼, goes with its font as this one replaces it.
+                if (_lastMenu != null) { Font oldFont = _lastMenu.Font; _lastMenu.Dispose(); oldFont.Dispose(); }
+                _lastMenu = menu;
 
                 menu.Items.Add(new ToolStripMenuItem("本机已加入的网络（" + _liveNets.Count + " 个）") { Enabled = false });
                 if (_liveNets.Count == 0)

@@ -477,9 +477,11 @@ namespace TalsaNix
             {
                 // Refresh runs before Status is read. Any error, including a missing service,
                 // yields the not-installed text instead of an exception.
-                var sc = new ServiceController(ServiceName);
-                sc.Refresh();
-                return sc.Status.ToString();
+                using (var sc = new ServiceController(ServiceName))
+                {
+                    sc.Refresh();
+                    return sc.Status.ToString();
+                }
             }
             catch { return "未安装"; }
         }

@@ -214,18 +214,19 @@ namespace TalsaNix {
         /// </summary>
         private sealed class HoverUnderline {
             public Label Target;
+            private Font _made;
 
             public HoverUnderline() {
             }
 
             public void OnMouseEnter(Object param0, EventArgs param1) {
                 // Each hover builds a new Font from the current one, adding underline on enter and
-                // returning to regular on leave.
-                try { Target.Font = new Font(Target.Font, FontStyle.Underline); } catch {}
+                // returning to regular on leave; the one it built before is disposed.
+                try { Font old = _made; Target.Font = _made = new Font(Target.Font, FontStyle.Underline); if (old != null) old.Dispose(); } catch {}
             }
 
             public void OnMouseLeave(Object param0, EventArgs param1) {
-                try { Target.Font = new Font(Target.Font, FontStyle.Regular); } catch {}
+                try { Font old = _made; Target.Font = _made = new Font(Target.Font, FontStyle.Regular); if (old != null) old.Dispose(); } catch {}
             }
         }
 

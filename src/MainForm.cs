@@ -40,6 +40,7 @@ namespace TalsaNix
         private System.Windows.Forms.Timer _tick;
         private RichTextBox _logBox;
         private ToolTip _tip;
+        private ContextMenuStrip _lastMenu;
         private Panel _infoWrap;
         private Panel _statusWrap;
         private Panel _statusPanel;

@@ -142,6 +142,9 @@ namespace TalsaNix
                 // The menu is rebuilt from current state each time it opens, so every count and
                 // "installed" marker reflects the moment of the click.
                 ContextMenuStrip m = new ContextMenuStrip(); m.Font = new Font("Microsoft YaHei UI", 9f);
+                // The last menu shown, of either ▼, goes with its font as this one replaces it.
+                if (_lastMenu != null) { Font oldFont = _lastMenu.Font; _lastMenu.Dispose(); oldFont.Dispose(); }
+                _lastMenu = m;
                 m.ShowImageMargin = false;
                 List<string> files = MoonFiles();
                 // Installing needs both a usable ZeroTier install and a running service. This one

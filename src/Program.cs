@@ -481,9 +481,9 @@ namespace TalsaNix
                     }
                 }
                 else if (_moonSrc.Length > 0)
-                { _lblMoon.ForeColor = Color.FromArgb(60, 60, 60); _lblMoon.Text = "  " + Path.GetFileName(_moonSrc); }
+                { _lblMoon.ForeColor = Color.FromArgb(60, 60, 60); _lblMoon.Text = "  " + Path.GetFileName(_moonSrc); if (_tip != null) _tip.SetToolTip(_lblMoon, _moonSrc); }
                 else if (_pkgMoon != null)
-                { _lblMoon.ForeColor = Color.FromArgb(60, 60, 60); _lblMoon.Text = "  " + (_pkgMoonName.Length > 0 ? _pkgMoonName : "moon"); }
+                { _lblMoon.ForeColor = Color.FromArgb(60, 60, 60); _lblMoon.Text = "  " + (_pkgMoonName.Length > 0 ? _pkgMoonName : "moon"); if (_tip != null) _tip.SetToolTip(_lblMoon, "本 EXE 集成的 moon"); }
                 else
                 {
                     // The grey, right-aligned hint sits next to the ▼ arrow when nothing is

@@ -304,8 +304,8 @@ namespace TalsaNix
             // exactly at _multiRowY, so the hidden multi-network label and checkbox start below
             // the visible area.
             _multiRowY = gap + realH + 6 + pickH + 8;
-            baseParamH = _multiRowY;
-            paramWrap.Height = baseParamH;
+            _baseParamH = _multiRowY;
+            paramWrap.Height = _baseParamH;
             // 悬浮说明
             _tip.SetToolTip(_lblNetCap, "ZeroTier 网络 ID：16 位十六进制，控制器页面 / zerotier-cli listnetworks 里那一串");
             _tip.SetToolTip(_tbNet, "要加入的 ZeroTier 网络 ID（16 位十六进制）\r\n要换网就改成那个网络的 ID；粘贴带空格也行，程序会自动去掉");

@@ -119,16 +119,16 @@ namespace TalsaNix
             if (_moonAll.Count > 1)
             {
                 var sb = new StringBuilder();
-                // The persistence note is appended only when _moonPersist is set; with two or more
+                // The persistence note is appended only when MoonPersistent is set; with two or more
                 // relays the single-relay texts below are never reached.
-                sb.Append("已加入 " + _moonAll.Count + " 个 moon" + (_moonPersist ? "（都有文件，重启也在）" : ""));
+                sb.Append("已加入 " + _moonAll.Count + " 个 moon" + (MoonPersistent ? "（都有文件，重启也在）" : ""));
                 for (int i = 0; i < _moonAll.Count; i++)
                     sb.Append(i == 0 ? "：" : "、").Append(_moonAll[i][0]);
                 return sb.ToString();
             }
-            if (_moonLoaded && _moonPersist) return "已加入（持久，重启也在）";
-            if (_moonLoaded && !_moonPersist) return "已加入（临时·重启服务会丢）";
-            if (!_moonLoaded && _moonPersist) return "有文件但没加载（重启服务）";
+            if (_moonLoaded && MoonPersistent) return "已加入（持久，重启也在）";
+            if (_moonLoaded && !MoonPersistent) return "已加入（临时·重启服务会丢）";
+            if (!_moonLoaded && MoonPersistent) return "有文件但没加载（重启服务）";
             if (_moonId.Length > 0) return "未加入（" + ShortId(_moonId) + "）";
             return "未加入（没放 moon 文件）";
         }
@@ -734,7 +734,7 @@ namespace TalsaNix
                             }
                             else if (ready)
                             {
-                                if (_moonPersist)
+                                if (MoonPersistent)
                                 {
                                     _status.Text = "已就绪：moon 已加入（文件在）、在网、服务在跑 — 没有要改的，点「重新启动」可再跑一遍";
                                     _status.ForeColor = COk;

@@ -772,7 +772,7 @@ namespace TalsaNix
                 string ztLine = "  " + PadDisp("ZeroTier", 13) + PadDisp(installed, 26) + PadDisp("服务 " + SvcText(_svcState), 18) + "进程 " + _procState;
                 HomeLine(ztLine, _usable ? CStep : CErr, regular);
                 HomeLine("  " + PadDisp("moon", 13) + _moonState + (_moonLoaded ? "" : "   ← 点主按钮加入 moon"),
-                    _moonLoaded ? (_moonPersist ? COk : CWarn) : CErr, regular);
+                    _moonLoaded ? (MoonPersistent ? COk : CWarn) : CErr, regular);
                 string netLine = "  " + PadDisp("网络", 13) + PadDisp(_netState, 26) + "本机 IP " + (_ownIp.Length > 0 ? _ownIp : "没找到");
                 HomeLine(netLine, _liveNetId.Length > 0 ? CTeal : CWarn, regular);
                 HomeLine("  " + PadDisp("本机节点", 13)
@@ -884,7 +884,7 @@ namespace TalsaNix
             Ui(() =>
             {
                 SetVal(0, zt, ztColorOk);
-                SetVal(1, moon, _moonLoaded ? (_moonPersist ? "ok" : "warn") : "err");
+                SetVal(1, moon, _moonLoaded ? (MoonPersistent ? "ok" : "warn") : "err");
                 SetVal(2, svc, _svcState == "Running" ? "ok" : "err");
                 SetVal(3, proc, _procState == "运行中" ? "ok" : "err");
                 SetVal(4, net, _liveNets.Count > 0 ? "ok" : "warn");
@@ -1012,7 +1012,7 @@ namespace TalsaNix
         /// <summary>
         /// Shows the _chkKeep row only when the client is usable, the box holds a full 16-character
         /// ID, the machine is already in at least one network, and the typed ID is not among them.
-        /// The parameter panel grows from baseParamH to fit the row below _multiRowY plus 8 px, and
+        /// The parameter panel grows from _baseParamH to fit the row below _multiRowY plus 8 px, and
         /// shrinks back otherwise.
         /// </summary>
         private void UpdateMultiRow()
@@ -1042,7 +1042,7 @@ namespace TalsaNix
                 }
                 if (_paramWrap != null)
                 {
-                    int height = baseParamH;
+                    int height = _baseParamH;
                     if (showRow)
                     {
                         int needed = _multiRowY + Math.Max(_chkKeep.Height, _lblMulti.Height) + 8;

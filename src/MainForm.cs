@@ -101,7 +101,7 @@ namespace TalsaNix
         private Label _lblMulti;
         private CheckBox _chkKeep;
         private Panel _paramWrap;
-        private int baseParamH;
+        private int _baseParamH;
         private int _multiRowY;
         private Panel _paramPanel;
         private Label _btnPickMoon;
@@ -366,7 +366,7 @@ namespace TalsaNix
         }
 
         // 是否有 moon 文件需要保留
-        private bool _moonPersist { get { return _moonFile.Length > 0; } }
+        private bool MoonPersistent { get { return _moonFile.Length > 0; } }
 
         private static string SvcText(string s)
         {

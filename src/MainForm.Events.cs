@@ -31,27 +31,27 @@ namespace TalsaNix {
         // 包身份帧 magic 'ZTMOONP1', 编码固定为 ASCII
         private static readonly byte[] PkgMagic = Encoding.ASCII.GetBytes("ZTMOONP1");
 
-        private void OnOpenDataDirClick(object param0, EventArgs param1) {
+        private void OnOpenDataDirClick(object s, EventArgs e) {
             OpenDataDir();
         }
 
-        private void OnCheckClick(object param0, EventArgs param1) {
+        private void OnCheckClick(object s, EventArgs e) {
             StartCheck();
         }
 
-        private void OnFixUiClick(object param0, EventArgs param1) {
+        private void OnFixUiClick(object s, EventArgs e) {
             FixDesktopUi();
         }
 
-        private void OnExitClick(object param0, EventArgs param1) {
+        private void OnExitClick(object s, EventArgs e) {
             Close();
         }
 
-        private void OnUpgradeZeroTierClick(object param0, EventArgs param1) {
+        private void OnUpgradeZeroTierClick(object s, EventArgs e) {
             UpgradeZeroTier();
         }
 
-        private void OnUpdateClick(object param0, EventArgs param1) {
+        private void OnUpdateClick(object s, EventArgs e) {
             DoUpdate();
         }
 
@@ -216,16 +216,13 @@ namespace TalsaNix {
             public Label Target;
             private Font _made;
 
-            public HoverUnderline() {
-            }
-
-            public void OnMouseEnter(Object param0, EventArgs param1) {
+            public void OnMouseEnter(object s, EventArgs e) {
                 // Each hover builds a new Font from the current one, adding underline on enter and
                 // returning to regular on leave; the one it built before is disposed.
                 try { Font old = _made; Target.Font = _made = new Font(Target.Font, FontStyle.Underline); if (old != null) old.Dispose(); } catch {}
             }
 
-            public void OnMouseLeave(Object param0, EventArgs param1) {
+            public void OnMouseLeave(object s, EventArgs e) {
                 try { Font old = _made; Target.Font = _made = new Font(Target.Font, FontStyle.Regular); if (old != null) old.Dispose(); } catch {}
             }
         }

@@ -218,10 +218,10 @@ namespace TalsaNix
                         // Re-checks the busy flags at click time, since the menu may have opened
                         // before a job started.
                         if (_running || _checking) { Status("正在干活，等它跑完再装", CWarn); return; }
-                        List<string> one2 = new List<string>(); one2.Add(one);
+                        List<string> todo = new List<string>(); todo.Add(one);
                         // Installs just this one file through the same path as the batch install,
                         // including its single service restart.
-                        PutMoonsNow(one2);
+                        PutMoonsNow(todo);
                     };
                     m.Items.Add(it);
                 }
@@ -252,11 +252,11 @@ namespace TalsaNix
                         string name = i < _pkgMoonNames.Count ? _pkgMoonNames[i] : ("moon" + (i + 1) + ".moon");
                         // Holds the byte length, or 0 for a null entry, so a missing payload does
                         // not throw while the menu is built.
-                        int sizeK = _pkgMoonList[i] != null ? _pkgMoonList[i].Length : 0;
+                        int size = _pkgMoonList[i] != null ? _pkgMoonList[i].Length : 0;
                         // Installed status is captured when the menu is built, and the click
                         // handler uses this snapshot rather than checking again.
                         bool doneHere = PkgMoonInstalled(i);
-                        ToolStripMenuItem it = new ToolStripMenuItem("  " + name + "    " + sizeK + " 字节" + (doneHere ? "    （已装）" : "    （还没装，点一下装它）"));
+                        ToolStripMenuItem it = new ToolStripMenuItem("  " + name + "    " + size + " 字节" + (doneHere ? "    （已装）" : "    （还没装，点一下装它）"));
                         it.ToolTipText = doneHere ? "这个已经在本机 moons.d 里了" : "点一下：把它从 exe 里写进 moons.d（会重启一次服务）";
                         // Items already installed stay clickable even when the service is down,
                         // since clicking them only reports status.
@@ -611,11 +611,11 @@ namespace TalsaNix
                             // The whole source file is read into memory before anything is written
                             // to moons.d.
                             byte[] data = File.ReadAllBytes(s);
-                            string f = GuessMoonId(Path.GetFileName(s));
+                            string id = GuessMoonId(Path.GetFileName(s));
                             // If the file name alone gives no 16-character result, the full path
                             // is tried next.
-                            if (f.Length != 16) f = GuessMoonId(s);
-                            string name = f.Length == 16 ? f : Path.GetFileNameWithoutExtension(s);
+                            if (id.Length != 16) id = GuessMoonId(s);
+                            string name = id.Length == 16 ? id : Path.GetFileNameWithoutExtension(s);
                             // Each source lands as <name>.moon in moons.d, so two sources
                             // resolving to the same name are written in list order, with the later
                             // one replacing the earlier.

@@ -142,14 +142,14 @@ namespace TalsaNix
         // 联网查 ZeroTier 官方最新版号——按来源顺序逐个试
         private string FetchLatestZtVersion()
         {
-            var urls = new List<string>();
-            var pids = new List<string>();
-            CollectSources(urls, pids);
-            for (int i = 0; i < pids.Count; i++)
+            var labels = new List<string>();
+            var proxies = new List<string>();
+            CollectSources(labels, proxies);
+            for (int i = 0; i < proxies.Count; i++)
             {
                 try
                 {
-                    using (var resp = (HttpWebResponse)MakeReq(ZtVersionUrl, pids[i], 6000).GetResponse())
+                    using (var resp = (HttpWebResponse)MakeReq(ZtVersionUrl, proxies[i], 6000).GetResponse())
                     using (var sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
                     {
                         string body = sr.ReadToEnd();
@@ -157,7 +157,7 @@ namespace TalsaNix
                             "\"tag_name\"\\s*:\\s*\"v?([0-9]+\\.[0-9]+\\.[0-9]+)\"");
                         if (m.Success)
                         {
-                            if (i > 0) LogFileOnly("ZeroTier 版本检查走的是：" + urls[i], "INFO");
+                            if (i > 0) LogFileOnly("ZeroTier 版本检查走的是：" + labels[i], "INFO");
                             return m.Groups[1].Value;
                         }
                     }

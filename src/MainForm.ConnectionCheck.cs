@@ -105,7 +105,7 @@ namespace TalsaNix
                             if (CountDots(s) != 3) continue;
                             bool dup = false;
                             // For a duplicated address, the first prefix length seen is kept.
-                            foreach (KeyValuePair<string, int> kv2 in cfgAddrs) if (kv2.Key == s) dup = true;
+                            foreach (KeyValuePair<string, int> kv in cfgAddrs) if (kv.Key == s) dup = true;
                             if (!dup) cfgAddrs.Add(new KeyValuePair<string, int>(s, len));
                         }
                     }
@@ -148,14 +148,14 @@ namespace TalsaNix
                     // warning fires only when a non-empty config list shares no address with the
                     // adapters.
                     bool overlap = false;
-                    foreach (KeyValuePair<string, int> a in realAddrs) foreach (KeyValuePair<string, int> c2 in cfgAddrs) if (a.Key == c2.Key) overlap = true;
+                    foreach (KeyValuePair<string, int> a in realAddrs) foreach (KeyValuePair<string, int> c in cfgAddrs) if (a.Key == c.Key) overlap = true;
                     if (cfgAddrs.Count > 0 && !overlap)
                         Log("配置文件里的地址跟网卡对不上（配置是旧的），这次按网卡扫，配置那串只当参考", "WARN");
                 }
                 Dictionary<string, List<string>> ipsByMac = new Dictionary<string, List<string>>();
-                // nwBytes is the local node id as 5 bytes, or an empty array if info gave no valid
+                // nodeBytes is the local node id as 5 bytes, or an empty array if info gave no valid
                 // id.
-                byte[] nwBytes = HexBytes(ztNode);
+                byte[] nodeBytes = HexBytes(ztNode);
                 byte[] localMac = ZtAdapterMac();
                 List<byte[]> localMacs = ZtAdapterMacs();
                 // When the multi-adapter read yields nothing, a single valid 6-byte MAC from
@@ -163,7 +163,7 @@ namespace TalsaNix
                 if (localMacs.Count == 0 && localMac != null && localMac.Length == 6) localMacs.Add(localMac);
                 // MAC mapping needs all three inputs. Without it, peers get no LAN address and are
                 // not pinged.
-                bool macReady = realAddrs.Count > 0 && nwBytes.Length == 5 && localMacs.Count > 0;
+                bool macReady = realAddrs.Count > 0 && nodeBytes.Length == 5 && localMacs.Count > 0;
                 int fixedByArp = 0;
                 int arpCount = 0;
                 Dictionary<string, int> live = new Dictionary<string, int>();
@@ -181,9 +181,9 @@ namespace TalsaNix
                     // because entries can appear after the sweep returns.
                     for (int g = 0; g < 3; g++)
                     {
-                        foreach (KeyValuePair<string, int> segX2 in realAddrs)
+                        foreach (KeyValuePair<string, int> ownAddr in realAddrs)
                         {
-                            Dictionary<string, string> arp = ArpTableFor(segX2.Key);
+                            Dictionary<string, string> arp = ArpTableFor(ownAddr.Key);
                             foreach (KeyValuePair<string, string> kv in arp)
                             {
                                 bool inSeg = false;
@@ -214,7 +214,7 @@ namespace TalsaNix
                     }
                     if (needFix.Count > 0)
                     {
-                        object gate3 = new object();
+                        object gate = new object();
                         List<Thread> tds = new List<Thread>();
                         int fixedCnt = 0;
                         bool late = false;
@@ -228,8 +228,8 @@ namespace TalsaNix
                                 string mac = ArpMacOf(ip);
                                 if (mac == null) return;
                                 // The threads share ipsByMac and fixedCnt, so every update happens
-                                // under gate3; an answer after the deadline is dropped.
-                                lock (gate3)
+                                // under gate; an answer after the deadline is dropped.
+                                lock (gate)
                                 {
                                     if (late) return;
                                     if (!ipsByMac.ContainsKey(mac)) ipsByMac[mac] = new List<string>();
@@ -245,13 +245,13 @@ namespace TalsaNix
                         // time left, so the total wait stays near 2 s however many threads were
                         // started. Background threads do not keep the process alive; those still
                         // running find late set and leave ipsByMac alone.
-                        DateTime end3 = DateTime.Now.AddSeconds(2.0);
+                        DateTime deadline = DateTime.Now.AddSeconds(2.0);
                         foreach (Thread td in tds)
                         {
-                            int left = (int)(end3 - DateTime.Now).TotalMilliseconds;
+                            int left = (int)(deadline - DateTime.Now).TotalMilliseconds;
                             if (left > 0) { try { td.Join(left); } catch { } }
                         }
-                        lock (gate3) { late = true; fixedByArp = fixedCnt; }
+                        lock (gate) { late = true; fixedByArp = fixedCnt; }
                     }
                     // arpCount is taken before the local adapter MACs are removed.
                     arpCount = ipsByMac.Count;
@@ -267,7 +267,7 @@ namespace TalsaNix
                 }
                 // The machine's own addresses are removed from live so they are not reported as
                 // online hosts or counted in the diagnostics.
-                foreach (KeyValuePair<string, int> segA in realAddrs) live.Remove(segA.Key);
+                foreach (KeyValuePair<string, int> seg in realAddrs) live.Remove(seg.Key);
                 foreach (KeyValuePair<string, int> seg in realAddrs)
                 {
                     int len = (seg.Value > 0 && seg.Value <= 32) ? seg.Value : 24;
@@ -281,20 +281,20 @@ namespace TalsaNix
                     uint segNet = Ip4Uint(seg.Key) & mask;
                     for (int off = 0; off < (int)(n / 256); off++)
                     {
-                        uint o3 = (uint)(segNet + off * 256u);
+                        uint blockNet = (uint)(segNet + off * 256u);
                         List<int> hostsUp = new List<int>();
                         foreach (string s in live.Keys)
-                            if ((Ip4Uint(s) & 0xFFFFFF00u) == o3) hostsUp.Add((int)(Ip4Uint(s) & 0xFF));
+                            if ((Ip4Uint(s) & 0xFFFFFF00u) == blockNet) hostsUp.Add((int)(Ip4Uint(s) & 0xFF));
                         hostsUp.Sort();
-                        string pfx = UintIp4(o3);
-                        // o3 ends in ".0", so dropping the last two characters leaves the
+                        string pfx = UintIp4(blockNet);
+                        // blockNet ends in ".0", so dropping the last two characters leaves the
                         // three-octet prefix, for example "10.1.2".
                         pfx = pfx.Substring(0, pfx.Length - 2);
                         if (hostsUp.Count == 0) Log(string.Format("{0} 网段内在线 0 台", pfx), "WARN");
                         else
                         {
                             StringBuilder sb = new StringBuilder();
-                            foreach (int xx in hostsUp) sb.Append(".").Append(xx).Append(" ");
+                            foreach (int octet in hostsUp) sb.Append(".").Append(octet).Append(" ");
                             Log(string.Format("{0} 网段内在线 {1} 台：{2}", pfx, hostsUp.Count, sb.ToString().TrimEnd()), "OK");
                         }
                     }
@@ -311,13 +311,13 @@ namespace TalsaNix
                     if (f[0].Length != 10) continue;
                     string role = f[2];
                     if (role != "LEAF" && role != "MOON" && role != "PLANET") continue;
-                    int atms;
+                    int latencyMs;
                     // Column 3 is shown in ms when it parses as zero or more, and as a dash
                     // otherwise. Column 4 is the link type. Column 7, when present, goes into slot
                     // 4 of the row, which later code reads as the path text.
-                    string at = (int.TryParse(f[3], out atms) && atms >= 0) ? (atms + "ms") : "—";
-                    string lat = f[4];
-                    string ver = f.Length >= 8 ? f[7] : "";
+                    string latency = (int.TryParse(f[3], out latencyMs) && latencyMs >= 0) ? (latencyMs + "ms") : "—";
+                    string link = f[4];
+                    string path = f.Length >= 8 ? f[7] : "";
                     string ips = "";
                     if (macReady && ipsByMac.Count > 0)
                     {
@@ -329,10 +329,10 @@ namespace TalsaNix
                                 // MapKey combines the peer id, the local node id and one local MAC
                                 // into a lookup key. The first local MAC whose key is found in
                                 // ipsByMac supplies the peer's addresses.
-                                string src = MapKey(pb, nwBytes, lm);
-                                if (src != null && ipsByMac.ContainsKey(src))
+                                string peerMac = MapKey(pb, nodeBytes, lm);
+                                if (peerMac != null && ipsByMac.ContainsKey(peerMac))
                                 {
-                                    ips = string.Join(",", ipsByMac[src].ToArray());
+                                    ips = string.Join(",", ipsByMac[peerMac].ToArray());
                                     break;
                                 }
                             }
@@ -340,7 +340,7 @@ namespace TalsaNix
                     }
                     // The row layout used below is: id, role, latency text, link type, path text,
                     // and comma-joined LAN addresses.
-                    string[] row = new string[] { f[0], role, at, lat, ver, ips };
+                    string[] row = new string[] { f[0], role, latency, link, path, ips };
                     int rowIdx = -1;
                     // A node can appear on several lines, but only one row per id is kept. The
                     // kept row is replaced when PathScore rates the new line higher; otherwise the
@@ -375,9 +375,9 @@ namespace TalsaNix
                 // reply. An address missing from the result is shown without a mark.
                 Dictionary<string, int> pinged = PingMany(pingTargets, 900);
                 List<string> direct = new List<string>();
-                List<string> direct6 = new List<string>();
+                List<string> directRoots = new List<string>();
                 List<string> relay = new List<string>();
-                List<string> relay6 = new List<string>();
+                List<string> relayRoots = new List<string>();
                 string moonInfo = "";
                 int pathCnt = 0, deviceCnt = 0, moonCnt = 0, planetCnt = 0;
                 int okPing = 0, badPing = 0;
@@ -387,8 +387,8 @@ namespace TalsaNix
                 {
                     string id = p[0];
                     string role = p[1];
-                    string at = p[2];
-                    string lat = p[3];
+                    string latency = p[2];
+                    string link = p[3];
                     string path = p[4];
                     string ips = p[5];
                     string pingTxt = "";
@@ -435,27 +435,27 @@ namespace TalsaNix
                     }
                     // Paths that IsV4Path rejects are tagged "(v6)".
                     string pathTxt = path.Length > 0 ? " " + path + (IsV4Path(path) ? "" : " (v6)") : "";
-                    string line = id + " " + role + " " + at + pathTxt + pingTxt;
+                    string line = id + " " + role + " " + latency + pathTxt + pingTxt;
                     // Any link type other than RELAY, such as DIRECT, puts the line into a direct
                     // list.
-                    bool isRelay = lat == "RELAY";
+                    bool isRelay = link == "RELAY";
                     if (role == "MOON")
                     {
                         moonCnt++;
                         // _moonShort still holds the value from before this run's listmoons result
                         // replaces it further down. The moon therefore counts as online only if
                         // that earlier id shows DIRECT.
-                        if (id == _moonShort && lat == "DIRECT") moonOnline = true;
-                        moonInfo = "moon " + id + "：" + (lat == "DIRECT" ? "已连上（" + at + "，走 " + path + "）" : "链路异常（" + lat + "）")
+                        if (id == _moonShort && link == "DIRECT") moonOnline = true;
+                        moonInfo = "moon " + id + "：" + (link == "DIRECT" ? "已连上（" + latency + "，走 " + path + "）" : "链路异常（" + link + "）")
                             + (AnyMoonFile().Length > 0 ? " · 文件在（重启也在）" : " · 没文件（重启服务会丢）");
                         // Moon and planet lines go into separate lists so they print after the
                         // device lines.
-                        if (isRelay) relay6.Add(line); else direct6.Add(line);
+                        if (isRelay) relayRoots.Add(line); else directRoots.Add(line);
                     }
                     else if (role == "PLANET")
                     {
                         planetCnt++;
-                        if (isRelay) relay6.Add(line); else direct6.Add(line);
+                        if (isRelay) relayRoots.Add(line); else directRoots.Add(line);
                     }
                     else
                     {
@@ -463,16 +463,15 @@ namespace TalsaNix
                         if (isRelay) relay.Add(line); else direct.Add(line);
                     }
                 }
-                // leafCount is the number of devices on direct links, and relayCount the number of
+                // directCount is the number of devices on direct links, and relayCount the number of
                 // relayed ones.
-                int leafCount = direct.Count;
+                int directCount = direct.Count;
                 int relayCount = relay.Count;
                 List<string> snapMoons = MoonIds(RunCli("listmoons", 12000));
                 bool moonPresent = snapMoons.Count > 0;
                 // The first listed moon becomes the current one. _moonFile, _moonLoaded and
                 // _moonState are then refreshed for the rest of the form.
                 if (moonPresent) { _moonId = snapMoons[0]; _moonShort = ShortId(_moonId); }
-                bool online = moonOnline;
                 _moonFile = AnyMoonFile();
                 _moonLoaded = moonPresent;
                 _moonState = MoonStateText();
@@ -486,71 +485,71 @@ namespace TalsaNix
                 else if (!moonPresent)
                 {
                     Log("结论：本机还没加载任何 moon（listmoons 是空的）—— 下面这些只是能直接通的路径，不算打洞成功；跨 NAT 的两台没有 moon 帮忙握手，多半根本连不上。先到 Moon 文件右边 ▼ 里点一条「还没装」的把它装进去再检查", "ERR");
-                    Log(string.Format("底层路径：点对点直连 {0} 台，绕行 {1} 台（moon 没加入，这些不计入打洞成功）", leafCount, relayCount), "WARN");
+                    Log(string.Format("底层路径：点对点直连 {0} 台，绕行 {1} 台（moon 没加入，这些不计入打洞成功）", directCount, relayCount), "WARN");
                 }
-                else if (!online)
+                else if (!moonOnline)
                 {
                     Log("结论：moon " + _moonShort + " 已加入，但 peers 里没看到它以 DIRECT 连上（可能还在 waiting、或本机 UDP 9993 出站被挡）—— 打洞结果不作数", "ERR");
-                    Log(string.Format("底层路径：点对点直连 {0} 台，绕行 {1} 台（没连上 moon，这些不计入打洞成功）", leafCount, relayCount), "WARN");
+                    Log(string.Format("底层路径：点对点直连 {0} 台，绕行 {1} 台（没连上 moon，这些不计入打洞成功）", directCount, relayCount), "WARN");
                 }
-                else Log(string.Format("汇总：设备 {0} 台，打洞成功 {1} 台，走中继 {2} 台（另有 moon {3} 个、planet {4} 个）", deviceCnt, leafCount, relayCount, moonCnt, planetCnt), relayCount == 0 ? "OK" : "WARN");
+                else Log(string.Format("汇总：设备 {0} 台，打洞成功 {1} 台，走中继 {2} 台（另有 moon {3} 个、planet {4} 个）", deviceCnt, directCount, relayCount, moonCnt, planetCnt), relayCount == 0 ? "OK" : "WARN");
                 if (realAddrs.Count > 0)
                 {
                     if (pathCnt > 0)
                     {
-                        string ping6Extra = "";
+                        string pendNote = "";
                         // pend is the number of devices with neither result. For example, 5
                         // devices with 3 ok and 1 bad leave 1 without a located address.
                         int pend = deviceCnt - okPing - badPing;
-                        if (pend > 0) ping6Extra = "，另有 " + pend + " 台没定位到内网 IP";
+                        if (pend > 0) pendNote = "，另有 " + pend + " 台没定位到内网 IP";
                         string segHint = realAddrs.Count > 1 ? "（本机在 " + realAddrs.Count + " 个网络的地址全 ping 过）" : "";
-                        Log("实测 ping：通 " + okPing + " 台，不通 " + badPing + " 台" + ping6Extra + segHint, badPing == 0 ? "OK" : "WARN");
+                        Log("实测 ping：通 " + okPing + " 台，不通 " + badPing + " 台" + pendNote + segHint, badPing == 0 ? "OK" : "WARN");
                         if (badPing > 0) Log("ping 不通有两种可能：对端防火墙挡了 ICMP（Windows 默认就挡），或它确实没入网/不在同一网段 —— 拿业务端口（如 445、3389）再试一次能确认", "WARN");
                     }
                     else Log("本机刚入网，ARP 表还是空的，这次没法实测 ping —— 稍等十几秒再点一次检查", "WARN");
                     if (pingUnknown.Count > 0) Log("没定位到内网 IP 的节点：" + string.Join(" ", pingUnknown.ToArray()) + "（没入网、不在这个网段，或一直没通信过）", "WARN");
-                    // ltCnt counts live addresses inside any local segment, with own addresses
+                    // liveInSegCnt counts live addresses inside any local segment, with own addresses
                     // already removed. The diagnostic shows OK only when it equals the number of
                     // peers that have LAN addresses.
-                    int ltCnt = 0;
+                    int liveInSegCnt = 0;
                     foreach (string ipx in live.Keys)
                     {
-                        foreach (KeyValuePair<string, int> kv2 in realAddrs)
+                        foreach (KeyValuePair<string, int> seg in realAddrs)
                         {
-                            int ln = (kv2.Value > 0 && kv2.Value <= 32) ? kv2.Value : 24;
+                            int ln = (seg.Value > 0 && seg.Value <= 32) ? seg.Value : 24;
                             uint mk = MaskOf(ln);
-                            if ((Ip4Uint(ipx) & mk) == (Ip4Uint(kv2.Key) & mk))
+                            if ((Ip4Uint(ipx) & mk) == (Ip4Uint(seg.Key) & mk))
                             {
-                                ltCnt++;
+                                liveInSegCnt++;
                                 break;
                             }
                         }
                     }
                     Log(string.Format("诊断：段内 ping 通 {0} 个地址；ARP 反查到内网 IP 的对端 {1} 台（ARP 条目 {2} 条，补问补上 {3} 条）",
-                        ltCnt, pathCnt, arpCount, fixedByArp), ltCnt == pathCnt ? "OK" : "WARN");
+                        liveInSegCnt, pathCnt, arpCount, fixedByArp), liveInSegCnt == pathCnt ? "OK" : "WARN");
                 }
                 if (moonCnt == 0) Log("对端列表里一个 moon 都没有 —— moon 要么没装、要么没连上，这种情况下的「直连」只是内网/可路由的直通，不是打洞", "WARN");
                 else if (moonInfo.Length > 0) Log(moonInfo, moonInfo.IndexOf("已连上") >= 0 ? "OK" : "WARN");
                 if (relayCount > 0) Log("走中继的节点就是打洞没成功、流量在绕 moon/planet 转发；长期这样要查它本机出站 UDP，或它处在对称 NAT 后面", "WARN");
-                // tag6 labels direct lines and tag6x labels relayed lines. They share the same
+                // directTag labels direct lines and relayTag labels relayed lines. They share the same
                 // failure labels and differ only in the success case.
-                string tag6 = (!joined && realAddrs.Count == 0) ? "[未入网] " :
+                string directTag = (!joined && realAddrs.Count == 0) ? "[未入网] " :
                               (!moonPresent ? "[没走moon] " :
-                               (!online ? "[没连moon] " : "[打洞成功] "));
-                string tag6x = (!joined && realAddrs.Count == 0) ? "[未入网] " :
+                               (!moonOnline ? "[没连moon] " : "[打洞成功] "));
+                string relayTag = (!joined && realAddrs.Count == 0) ? "[未入网] " :
                                (!moonPresent ? "[没走moon] " :
-                                (!online ? "[没连moon] " : "[走中继] "));
+                                (!moonOnline ? "[没连moon] " : "[走中继] "));
                 // Direct lines are logged as OK only when a moon is loaded and online; otherwise
                 // every detail line is a warning.
-                bool gated = moonPresent && online;
+                bool gated = moonPresent && moonOnline;
                 Log((!joined && realAddrs.Count == 0) ? "—— 明细（本机未入网，仅供参考的底层节点关系） ——" :
                     (!moonPresent ? "—— 明细（moon 没就位，下面的点对点只是直通路径，不算打洞） ——" :
-                    (!online ? "—— 明细（moon 没以 DIRECT 连上，打洞结果不作数；✓/✗ 是真实 ping） ——" :
+                    (!moonOnline ? "—— 明细（moon 没以 DIRECT 连上，打洞结果不作数；✓/✗ 是真实 ping） ——" :
                     "—— 明细（打洞成功=点对点直连且 moon 已在位，✓/✗ 是真实 ping 结果） ——")), "INFO");
-                foreach (string l in direct) Log(tag6 + l, gated ? "OK" : "WARN");
-                foreach (string l in relay) Log(tag6x + l, "WARN");
-                foreach (string l in direct6) Log(tag6 + l, gated ? "OK" : "WARN");
-                foreach (string l in relay6) Log(tag6x + l, "WARN");
+                foreach (string l in direct) Log(directTag + l, gated ? "OK" : "WARN");
+                foreach (string l in relay) Log(relayTag + l, "WARN");
+                foreach (string l in directRoots) Log(directTag + l, gated ? "OK" : "WARN");
+                foreach (string l in relayRoots) Log(relayTag + l, "WARN");
                 // The status follows the same verdict order as the log, then puts ping failures
                 // ahead of relays, so a run with both reports the ping failures.
                 if (!joined && realAddrs.Count == 0)
@@ -559,10 +558,10 @@ namespace TalsaNix
                     Status("连接检查完成：" + _netId + " 还没加入，本机在 " + SegText(realAddrs) + "，ping 通 " + okPing + " 台 / 不通 " + badPing + " 台", CWarn);
                 else if (!moonPresent)
                     Status("连接检查：本机还没加载任何 moon，先到 Moon 文件右边 ▼ 里点一条「还没装」的把它装进去", CErr);
-                else if (!online)
+                else if (!moonOnline)
                     Status("连接检查：moon " + _moonShort + " 已在节点上，但 peers 里没 DIRECT 连上，打洞结果不作数", CErr);
-                else if (badPing > 0) Status("连接检查完成：打洞成功 " + leafCount + " 台，其中 " + badPing + " 台 ping 不通（可能是防火墙挡 ICMP）", CWarn);
-                else if (relayCount > 0) Status("连接检查完成：打洞成功 " + leafCount + " 台，走中继 " + relayCount + " 台", CWarn);
+                else if (badPing > 0) Status("连接检查完成：打洞成功 " + directCount + " 台，其中 " + badPing + " 台 ping 不通（可能是防火墙挡 ICMP）", CWarn);
+                else if (relayCount > 0) Status("连接检查完成：打洞成功 " + directCount + " 台，走中继 " + relayCount + " 台", CWarn);
                 else Status("连接检查完成：" + deviceCnt + " 台设备全部打洞成功，ping 可达 " + okPing + " 台", COk);
             }
             catch (Exception ex)

@@ -543,8 +543,8 @@ namespace TalsaNix
                     string portStr = ":" + port;
                     for (int i = 0; i < lines.Length; i++)
                     {
-                        string L = lines[i].Trim();
-                        if (L.IndexOf("ESTABLISHED") >= 0 && L.IndexOf(portStr) >= 0 && L.EndsWith(pidStr)) return true;
+                        string line = lines[i].Trim();
+                        if (line.IndexOf("ESTABLISHED") >= 0 && line.IndexOf(portStr) >= 0 && line.EndsWith(pidStr)) return true;
                     }
                 }
             }
@@ -755,28 +755,28 @@ namespace TalsaNix
                 Log("客户端路径：" + ui, "INFO");
                 // 把服务数据目录里的令牌同步到用户目录
                 int port = 9993;
-                string stSrc = _dataDir == null ? null : Path.Combine(_dataDir, "authtoken.secret");
-                string stDst = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZeroTier\\One");
-                if (stSrc == null || !File.Exists(stSrc))
+                string srcTok = _dataDir == null ? null : Path.Combine(_dataDir, "authtoken.secret");
+                string userZtDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZeroTier\\One");
+                if (srcTok == null || !File.Exists(srcTok))
                 {
-                    Log("找不到服务端令牌（" + (stSrc == null ? "数据目录不明" : stSrc) + "），服务可能还没初始化完", "ERR");
+                    Log("找不到服务端令牌（" + (srcTok == null ? "数据目录不明" : srcTok) + "），服务可能还没初始化完", "ERR");
                 }
                 else
                 {
                     try
                     {
-                        Directory.CreateDirectory(stDst);
-                        string dstTok = Path.Combine(stDst, "authtoken.secret");
-                        string srcVal = File.ReadAllText(stSrc).Trim();
+                        Directory.CreateDirectory(userZtDir);
+                        string dstTok = Path.Combine(userZtDir, "authtoken.secret");
+                        string srcVal = File.ReadAllText(srcTok).Trim();
                         string before = File.Exists(dstTok) ? File.ReadAllText(dstTok).Trim() : null;
-                        File.Copy(stSrc, dstTok, true);
+                        File.Copy(srcTok, dstTok, true);
                         if (before == null) Log("用户目录原本没有令牌副本，已补上：" + dstTok, "OK");
                         else if (before != srcVal) Log("用户目录那份令牌是旧的（服务重装后变了），已换成新的：" + dstTok, "OK");
                         else Log("用户目录里的令牌本来就是对的：" + dstTok, "INFO");
                         // 端口文件（9993 是默认值；服务有端口文件就按它的）
                         string prtSrc = Path.Combine(_dataDir, "zerotier-one.port");
                         if (File.Exists(prtSrc) && int.TryParse(File.ReadAllText(prtSrc).Trim(), out int pp) && pp > 0) port = pp;
-                        string prtDst = Path.Combine(stDst, "zerotier-one.port");
+                        string prtDst = Path.Combine(userZtDir, "zerotier-one.port");
                         if (!File.Exists(prtDst)) { File.WriteAllText(prtDst, port.ToString()); Log("补上端口文件：" + prtDst + " → " + port, "OK"); }
                     }
                     catch (Exception e) { Log("往用户目录补令牌失败：" + e.Message, "ERR"); }

@@ -259,8 +259,8 @@ namespace TalsaNix
             _btnClear    = MakeBtn("清空网络ID和MOON", lblFont, Color.FromArgb(180, 42, 42), 178);
             _btnUninstall = MakeBtn("一键卸载", lblFont, Color.FromArgb(110, 70, 140), 92);
             // moon 选项行的垂直位置：与输入框同行居中
-            int linkBy = gap + (realH - _btnPickMoon.Height) / 2;
-            if (linkBy < gap) linkBy = gap;
+            int linkY = gap + (realH - _btnPickMoon.Height) / 2;
+            if (linkY < gap) linkY = gap;
             _ddNet = MakeArrow(lblFont);
             _ddNet.Click += delegate { ShowNetMenu(); };
             _paramPanel.Controls.Add(_ddNet);
@@ -272,7 +272,7 @@ namespace TalsaNix
             // 布局快照，供 ArrangeParamTail 与 LayoutMoonField 使用
             _lblY   = lblY;              // 标签行的 y
             _realH  = realH;             // 输入框真实高度
-            _linkY  = linkBy;            // moon 选项行的 y
+            _linkY  = linkY;            // moon 选项行的 y
             _btnPickMoon.Click += delegate { PickMoonFile(); };
             _paramPanel.Controls.Add(_btnPickMoon);
             _btnBundle.Click += delegate { BuildBundle(); };

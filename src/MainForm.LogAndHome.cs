@@ -861,21 +861,21 @@ namespace TalsaNix
         private void RefreshInfo()
         {
             string zt;
-            string ztColorOk;
+            string ztKind;
             if (_usable)
             {
                 zt = "已安装 " + (_version.Length > 0 ? "v" + _version : "（版本未知）") + (_arch.Length > 0 ? " · " + _arch : "");
-                ztColorOk = "ok";
+                ztKind = "ok";
             }
             else if (_residueNote.Length > 0)
             {
                 zt = "装过但不完整，需重装";
-                ztColorOk = "err";
+                ztKind = "err";
             }
             else
             {
                 zt = "未安装（没找到程序）";
-                ztColorOk = "err";
+                ztKind = "err";
             }
             string moon = _moonState;
             string svc = SvcText(_svcState);
@@ -883,7 +883,7 @@ namespace TalsaNix
             string net = _netState;
             Ui(() =>
             {
-                SetVal(0, zt, ztColorOk);
+                SetVal(0, zt, ztKind);
                 SetVal(1, moon, _moonLoaded ? (MoonPersistent ? "ok" : "warn") : "err");
                 SetVal(2, svc, _svcState == "Running" ? "ok" : "err");
                 SetVal(3, proc, _procState == "运行中" ? "ok" : "err");

@@ -228,8 +228,8 @@ namespace TalsaNix
                 {
                     // Each entry's first field serves as the network ID, as the leave command
                     // below shows.
-                    string names = ""; foreach (var e in existing) names += (names.Length > 0 ? "、" : "") + e[0];
-                    Log("本机原来在 " + names + "，保留不动，下面再加一个 " + _netId + "（几个一起用）", "INFO");
+                    string ids = ""; foreach (var e in existing) ids += (ids.Length > 0 ? "、" : "") + e[0];
+                    Log("本机原来在 " + ids + "，保留不动，下面再加一个 " + _netId + "（几个一起用）", "INFO");
                 }
                 else
                 {

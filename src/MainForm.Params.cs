@@ -144,11 +144,11 @@ namespace TalsaNix
                 {
                     // This is the same folder as params.txt, built again here because this block
                     // has its own try.
-                    string svcFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZeroTierMoonSetup");
-                    string svcState = Path.Combine(svcFile, "justbundled.txt");
-                    if (File.Exists(svcState))
+                    string toolDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZeroTierMoonSetup");
+                    string bundledFile = Path.Combine(toolDir, "justbundled.txt");
+                    if (File.Exists(bundledFile))
                     {
-                        string[] ls = File.ReadAllLines(svcState);
+                        string[] ls = File.ReadAllLines(bundledFile);
                         var nets = new System.Collections.Generic.List<string>();
                         var moons = new System.Collections.Generic.List<string>();
                         // The first line that is exactly "--" after trimming divides the file: the
@@ -180,7 +180,7 @@ namespace TalsaNix
                         _bundledNote = "已集成到本 exe：网络 ID " + (nstr.Length > 0 ? nstr : _netId) + (mstr.Length > 0 ? "，moon 文件 " + mstr : "（没集成 moon）");
                         // Deleting the file after reading shows the note only once. If reading
                         // throws, the file stays and is read again on the next start.
-                        File.Delete(svcState);
+                        File.Delete(bundledFile);
                     }
                 }
                 catch { }

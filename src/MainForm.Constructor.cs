@@ -200,12 +200,11 @@ namespace TalsaNix
             _phNet.Click += delegate { try { _tbNet.Focus(); } catch { } };
             _paramPanel.Controls.Add(_phNet); _phNet.BringToFront();
             int realH = _tbNet.Height;         // 输入框真实高度
-            int dhNow = lblDh;
             // Vertical centring: for a 23-px box and a 19-px label, Top = 10 + (23 - 19) / 2 = 12.
             _lblNetCap.Top = gap + (realH - _lblNetCap.Height) / 2;
             // Uses the measured "Ag" height rather than the label's own height; the value is kept
             // as _lblY for later layout.
-            int lblY = gap + (realH - dhNow) / 2;
+            int lblY = gap + (realH - lblDh) / 2;
             _tbNet.Location = new Point(x1, gap);
             // _netBoxTouched is true only while the box holds focus.
             _tbNet.GotFocus += delegate { _netBoxTouched = true; };
@@ -471,7 +470,7 @@ namespace TalsaNix
                 _inFit = true;
                 try { FitInfoHeight(); FitStatusHeight(); }
                 finally { _inFit = false; }
-                { this.Cursor = System.Windows.Forms.Cursors.Default; }
+                this.Cursor = Cursors.Default;
             };
             // 窗口露出之后再按所在屏幕的工作区夹紧并居中
             Shown += delegate {
@@ -524,15 +523,10 @@ namespace TalsaNix
             };
             _tick.Start();
 
-            // Both branches start a background thread that waits 4 s and then calls
-            // CleanReplacedExe, swallowing any error. IsBackground lets the process exit without
-            // waiting for it.
+            // A background thread waits 4 s and then calls CleanReplacedExe, swallowing any error.
+            // IsBackground lets the process exit without waiting for it.
             _oldExePath = TakeCleanupTarget(args);
-            if (!string.IsNullOrEmpty(_oldExePath))
-            {
-                new Thread(delegate() { Thread.Sleep(4000); try { CleanReplacedExe(); } catch { } }) { IsBackground = true }.Start();
-            }
-            else new Thread(delegate() { Thread.Sleep(4000); try { CleanReplacedExe(); } catch { } }) { IsBackground = true }.Start();
+            new Thread(delegate() { Thread.Sleep(4000); try { CleanReplacedExe(); } catch { } }) { IsBackground = true }.Start();
         }
     }
 }

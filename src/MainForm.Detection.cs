@@ -689,7 +689,7 @@ namespace TalsaNix
                         else if (!svcRunning)
                             why = "服务没在跑（" + SvcText(_svcState) + "）";
 
-                        Ui(new MethodInvoker(() =>
+                        Ui(() =>
                         {
                             _btnInstall.Visible = !usable;
                             _btnInstall.Text = _residueNote.Length > 0 ? "重新安装 ZeroTier" : "安装 ZeroTier";
@@ -769,13 +769,13 @@ namespace TalsaNix
                                 _status.ForeColor = CInfo;
                             }
                             FitStatusHeight();
-                        }));
+                        });
                     }
                     catch (Exception ex)
                     {
                         // An exception during detection is reported in the first value slot
                         // instead of the status line.
-                        Ui(new MethodInvoker(() => SetVal(0, "检测出错：" + ex.Message, "err")));
+                        Ui(() => SetVal(0, "检测出错：" + ex.Message, "err"));
                     }
                 }
                 finally
@@ -877,7 +877,7 @@ namespace TalsaNix
             if (_usable && !ReadParamsFromUi(true)) return;
             _running = true;
             _step = 0;
-            Ui(new MethodInvoker(() =>
+            Ui(() =>
             {
                 if (!_logBox.IsDisposed)
                 {
@@ -906,10 +906,10 @@ namespace TalsaNix
                 _btnOpen.Enabled = false;
                 _btnCheck.Enabled = false;
                 SetBar(true);
-            }));
+            });
             // The UI lock-down is queued through Ui before Work starts on its own background
             // thread.
-            new Thread(new ThreadStart(Work)) { IsBackground = true }.Start();
+            new Thread(Work) { IsBackground = true }.Start();
         }
     }
 }

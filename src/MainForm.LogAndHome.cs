@@ -33,7 +33,7 @@ namespace TalsaNix
         void Ui(MethodInvoker action)
         {
             if (IsDisposed || !IsHandleCreated) return;
-            try { if (InvokeRequired) Invoke((Delegate)action); else action(); }
+            try { if (InvokeRequired) Invoke(action); else action(); }
             catch { }
         }
 

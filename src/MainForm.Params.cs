@@ -33,7 +33,7 @@ namespace TalsaNix
                               : (i == 4 || i == 5) ? CTeal
                               : CInfo;
                 this._vals[i].ForeColor = kind == "ok" ? rowCol : kind == "err" ? CErr : kind == "warn" ? CWarn : CInfo;
-                this._vals[i].BackColor = System.Drawing.Color.Transparent;
+                this._vals[i].BackColor = Color.Transparent;
             }
             catch { }
         }
@@ -217,9 +217,8 @@ namespace TalsaNix
             var h = new StringBuilder();
             // The string is trimmed and lowercased first, so uppercase hex is accepted. A tab or a
             // full-width space is not in the skip list, so it makes the whole result "".
-            foreach (char raw in s.Trim().ToLower())
+            foreach (char c in s.Trim().ToLower())
             {
-                char c = raw;
                 if ((c >= '0' && c <= '9') || (c >= 'a' && c <= 'f')) h.Append(c);
                 else if (c == ' ' || c == ':' || c == '-' || c == '_' || c == '\r' || c == '\n') continue;
                 else return "";   // 含乱七八糟字符 → 整体当非法，不部分采用

@@ -26,7 +26,7 @@ namespace TalsaNix
             LoadParams(args);
             // 字号/行高已经是按当前 DPI 算出来的，别让系统再缩放一遍
             AutoScaleMode = AutoScaleMode.None;
-            Text = "ZeroTier Moon 一键安装器 v3.55";
+            Text = "ZeroTier Moon 一键安装器 v" + AppVersion;
             // 低分辨率笔记本按默认高度会把按钮行挤出屏幕，高度按工作区收一收
             {
                 // Height starts at 800 and shrinks only when the primary working area minus 96

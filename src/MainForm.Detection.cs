@@ -814,7 +814,7 @@ namespace TalsaNix
             {
                 // null means the service key or its ImagePath value is missing, which ProbeInstall
                 // treats as no usable image.
-                using (RegistryKey key = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\ZeroTierOneService"))
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\" + ServiceName))
                 {
                     if (key == null) return null;
                     object value = key.GetValue("ImagePath");

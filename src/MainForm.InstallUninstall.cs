@@ -220,7 +220,7 @@ namespace TalsaNix
 
         private static void Sc(string action)
         {
-            ProcessStartInfo psi = new ProcessStartInfo("sc.exe", action + " ZeroTierOneService");
+            ProcessStartInfo psi = new ProcessStartInfo("sc.exe", action + " " + ServiceName);
             psi.UseShellExecute = false; psi.CreateNoWindow = true;
             psi.RedirectStandardOutput = true; psi.RedirectStandardError = true;
             using (Process p = Process.Start(psi))
@@ -743,11 +743,11 @@ namespace TalsaNix
                     if (IsLegacyWin())
                     {
                         Log("Win7 上补不了界面：可以点上面的主按钮重装一次 ZeroTier（Win7 只会装 v1.6.6 完整包，界面自带），" +
-                        "或者手动装官方 https://download.zerotier.com/RELEASES/1.6.6/dist/ZeroTierOne.msi 再点这个按钮", "ERR");
+                        "或者手动装官方 " + Win7MsiUrl + " 再点这个按钮", "ERR");
                     }
                     else
                     {
-                        Log("补界面失败 —— 手动装一次官方安装包 https://download.zerotier.com/dist/ZeroTier%20One.msi ，装完再点这个按钮", "ERR");
+                        Log("补界面失败 —— 手动装一次官方安装包 " + MsiUrl + " ，装完再点这个按钮", "ERR");
                     }
                     Status("没补上桌面界面，按日志里的地址手动装一次再点这个按钮", CErr);
                     return;

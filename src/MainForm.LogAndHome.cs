@@ -693,7 +693,7 @@ namespace TalsaNix
                 Font bold = new Font(_logBox.Font, FontStyle.Bold);
                 Font regular = new Font(_logBox.Font, FontStyle.Regular);
                 string title = "ZeroTier 网络 + moon · 一键部署";
-                string ver = "版本 v3.55";
+                string ver = "版本 v" + AppVersion;
                 int avail = Math.Max(600, ClientSize.Width - 104);
                 int spaceW = Math.Max(1, TextRenderer.MeasureText(" ", bold).Width);
                 int gap = avail - TextRenderer.MeasureText(title, bold).Width - TextRenderer.MeasureText(ver, regular).Width;

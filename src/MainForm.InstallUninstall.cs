@@ -12,10 +12,10 @@ using Microsoft.Win32;
 
 namespace TalsaNix
 {
-    // ZeroTierMoonSetup · MainForm（C# WinForms 版，第四版）
+    // ZeroTierMoonSetup · MainForm
     // 一键启动 + 一键安装（自动兼容 Win7 → 1.6.6）+ 一键检测修复 + 一键卸载
-    // 第四版（C#）：「桌面客户端/快速连接界面」也补齐 —— Win7 从 1.6.6 完整包取，否则取安装包，否则手动装；
-    //              一键修复桌面客户端顺带把令牌同步到用户目录
+    // 「桌面客户端/快速连接界面」—— Win7 从 1.6.6 完整包取，否则取安装包，否则手动装；
+    // 一键修复桌面客户端顺带把令牌同步到用户目录
     public partial class MainForm : Form
     {
         // ---------------- 系统代理（WinINET ProxyEnable + ProxyServer） ----------------
@@ -522,7 +522,7 @@ namespace TalsaNix
             }
         }
 
-        // ================ 第四版：桌面客户端 / 快速连接界面 ================
+        // ================ 桌面客户端 / 快速连接界面 ================
         // 背景：ZeroTier 桌面客户端（zerotier_desktop_ui.exe）是安装包里和服务一起装的；
         //   没有这个文件时，托盘里就没有可用的客户端界面。
         // 令牌说明：zerotier_desktop_ui 对着 127.0.0.1:9993 连服务，需要认证令牌；

@@ -13,7 +13,7 @@ namespace TalsaNix
 {
     public partial class MainForm : Form
     {
-        // ================ 1) 配置区（唯一需要改的地方）================
+        // ================ 配置区（唯一需要改的地方）================
         private const string ServiceName = "ZeroTierOneService";
 
         // 默认 moon

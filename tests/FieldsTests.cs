@@ -196,7 +196,8 @@ namespace TalsaNix.Tests
             using (var app = App.Start("-moon", a))
             {
                 app.Click("_lblMoon");
-                app.WaitFor(() => app.Get<List<string>>("_pendMoons").Count == 0, 5000, "cleared");
+                // Read on the UI thread, so the click handler has also saved params.txt by then.
+                app.WaitFor(() => (bool)app.Ui(() => app.Get<List<string>>("_pendMoons").Count == 0), 5000, "cleared");
                 Assert.Equal("", app.Get<string>("_moonSrc"));
                 Assert.Null(app.Get<byte[]>("_pkgMoon"));
                 Assert.DoesNotContain("moonpending", File.ReadAllText(ToolFile("params.txt")));
